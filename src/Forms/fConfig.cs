@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace OfflineDVD.NET.Forms
+{
+	public class fConfig : Form
+	{
+	}
+}
