@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using NUnit.Framework;
+using OfflineDVD.NET.Classes;
+
+[assembly: Apartment(ApartmentState.STA)]
+
+namespace OfflineDVD.NET.Tests
+{
+	/// <summary>
+	/// A work folder for the run, with two stand-in drives, and the reflection the tests use to
+	/// reach the main window's private parts.
+	/// </summary>
+	[SetUpFixture]
+	public class Harness
+	{
+		public static string Work;
+		public static string Drives;
+
+		[OneTimeSetUp]
+		public void SetUp()
+		{
+			Work = Path.Combine(Path.GetTempPath(), "OfflineDVD.NET.Tests");
+			if (Directory.Exists(Work))
+			{
+				Directory.Delete(Work, true);
+			}
+			Drives = Path.Combine(Work, "drives");
+			Directory.CreateDirectory(Path.Combine(Drives, "D"));
+			Directory.CreateDirectory(Path.Combine(Drives, "E"));
+			Environment.SetEnvironmentVariable("OFFLINEDVD_DRIVES", Drives);
+		}
+
+		public static void Settings(string lines)
+		{
+			File.WriteAllText(Tools.GetApplicationPath() + "OfflineDVD.NET.ini", lines);
+			clsINI.ReadINIValues();
+		}
+
+		public static T Field<T>(object owner, string name)
+		{
+			return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+		}
+
+		public static object Call(object owner, string name, params object[] args)
+		{
+			return owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(owner, args);
+		}
+	}
+
+	/// <summary>
+	/// Closes every message box the program shows, on any thread, and keeps its text.
+	/// </summary>
+	public sealed class MessageBoxes : IDisposable
+	{
+		public readonly List<string> Texts = new List<string>();
+		private readonly List<Form> seen = new List<Form>();
+		private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+
+		public MessageBoxes()
+		{
+			timer.Tick += delegate
+			{
+				foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && !seen.Contains(f)).ToList())
+				{
+					seen.Add(box);
+					Texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+					box.BeginInvoke((MethodInvoker)box.Close);
+				}
+			};
+			timer.Start();
+		}
+
+		public void Dispose()
+		{
+			timer.Dispose();
+		}
+	}
+}
