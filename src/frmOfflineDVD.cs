@@ -1300,7 +1300,8 @@ namespace OfflineDVD.NET
 		private void cmdStart_Click(object sender, EventArgs e)
 		{
 			// Leftovers from an earlier run are cleared before gathering, because the whole
-			// staging root is burned.
+			// staging root is burned. The staging root is created first when it is new.
+			CreateDirectory(clsINI.TempPath + "\\DVD\\");
 			DeleteFiles(clsINI.TempPath + "\\DVD\\");
 			cmdStart.Enabled = false;
 			lblInfo.Text = "";

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -13,14 +17,16 @@ using OfflineDVD.NET.Classes;
 namespace OfflineDVD.NET.Tests
 {
 	/// <summary>
-	/// A work folder for the run, with two stand-in drives, and the reflection the tests use to
-	/// reach the main window's private parts.
+	/// A work folder for the run, with two stand-in drives and the SQL Server stand-in on a free
+	/// port, and the reflection the tests use to reach the main window's private parts.
 	/// </summary>
 	[SetUpFixture]
 	public class Harness
 	{
 		public static string Work;
 		public static string Drives;
+		public static string ConString;
+		private static Process server;
 
 		[OneTimeSetUp]
 		public void SetUp()
@@ -34,6 +40,45 @@ namespace OfflineDVD.NET.Tests
 			Directory.CreateDirectory(Path.Combine(Drives, "D"));
 			Directory.CreateDirectory(Path.Combine(Drives, "E"));
 			Environment.SetEnvironmentVariable("OFFLINEDVD_DRIVES", Drives);
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			string script = Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../../stubs/sqlserver.py");
+			server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port " + port + " --db \"" + Work + "/archive.sqlite\"") { UseShellExecute = false });
+			ConString = "Data Source=127.0.0.1," + port + ";Initial Catalog=Archive;User ID=offlinedvd;Password=offlinedvd";
+			for (int i = 0; i < 100 && !Answers(port); i++)
+			{
+				Thread.Sleep(100);
+			}
+		}
+
+		[OneTimeTearDown]
+		public void TearDown()
+		{
+			server.Kill();
+		}
+
+		private static bool Answers(int port)
+		{
+			try
+			{
+				new TcpClient("127.0.0.1", port).Close();
+				return true;
+			}
+			catch (SocketException)
+			{
+				return false;
+			}
+		}
+
+		public static void Sql(string statement)
+		{
+			using (var connection = new SqlConnection(ConString))
+			{
+				connection.Open();
+				new SqlCommand(statement, connection).ExecuteNonQuery();
+			}
 		}
 
 		public static void Settings(string lines)
