@@ -1135,7 +1135,7 @@ namespace OfflineDVD.NET
 			// reports failure.
 			path = path.TrimEnd("\\".ToCharArray());
 			string str = Tools.GetApplicationPath() + "\\dcmgpdir.exe";
-			string str2 = "+D \"" + path + "\\Dicomdir\" +F \"OFFLINE DVD\" +I +Ipi +r  +id \"" + path + "\"";
+			string str2 = "+D \"" + path + "\\Dicomdir\" +F \"OFFLINE_DVD\" +I +Ipi +r  +id \"" + path + "\"";
 			bool flag = Tools.StartProcessWithSTDOut(str, str2);
 			long result;
 			if (flag)
