@@ -47,10 +47,12 @@ namespace OfflineDVD.NET
 				{
 					backgroundWorkerWrite.CancelAsync();
 				}
-				// The form closes only after the burn worker has stopped. The selected drive is
+				// The form closes only after the burn worker has stopped. Its completion is posted
+				// to this thread, so events are processed while waiting. The selected drive is
 				// saved afterwards.
 				while (backgroundWorkerWrite.IsBusy)
 				{
+					Application.DoEvents();
 					Thread.Sleep(50);
 				}
 				// The combo index is saved, not the recorder ID. The value is -1 when nothing is

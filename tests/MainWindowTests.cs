@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -34,6 +37,48 @@ namespace OfflineDVD.NET.Tests
 			form.Close();
 			Assert.That(form.IsDisposed);
 			Assert.That(File.ReadAllLines(Tools.GetApplicationPath() + "OfflineDVD.NET.ini"), Does.Contain("BurnerID=1"));
+		}
+
+		[Test]
+		public void ClosingDuringABurnStopsTheWriteAndCloses()
+		{
+			string dvd = Path.Combine(Work, "burn", "DVD");
+			Directory.CreateDirectory(Path.Combine(dvd, "2"));
+			File.WriteAllBytes(Path.Combine(dvd, "2", "00000001"), new byte[400000]);
+			string disc = Path.Combine(Drives, "D", "disc.iso");
+			File.WriteAllBytes(disc, new byte[0]);
+			Settings("BurnerID=0");
+			using (var boxes = new MessageBoxes())
+			{
+				var form = new frmOfflineDVD();
+				form.Show();
+				Field<List<Study>>(form, "colStudies2").Add(new Study { StudyID = "1" });
+				Call(form, "CreateDVD", dvd + "\\");
+				while (File.Exists(disc) && new FileInfo(disc).Length == 0)
+				{
+					Application.DoEvents();
+					System.Threading.Thread.Sleep(20);
+				}
+				// Should the wait never end, a watchdog clears the worker's busy flag after 20 s, so
+				// that the test fails instead of hanging.
+				var worker = Field<BackgroundWorker>(form, "backgroundWorkerWrite");
+				var watch = Stopwatch.StartNew();
+				using (new System.Threading.Timer(state => typeof(BackgroundWorker).GetField("_isRunning", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(worker, false), null, 20000, System.Threading.Timeout.Infinite))
+				{
+					form.Close();
+				}
+				double seconds = watch.Elapsed.TotalSeconds;
+				for (int i = 0; i < 100 && boxes.Texts.Count == 0; i++)
+				{
+					Application.DoEvents();
+					System.Threading.Thread.Sleep(20);
+				}
+				Assert.That(seconds, Is.LessThan(20));
+				Assert.That(form.IsDisposed);
+				Assert.That(boxes.Texts, Is.EqualTo(new[] { "The request was cancelled." }));
+				Assert.That(File.Exists(disc), Is.False);
+				Assert.That(File.ReadAllLines(Tools.GetApplicationPath() + "OfflineDVD.NET.ini"), Does.Contain("BurnerID=0"));
+			}
 		}
 
 		[Test]
