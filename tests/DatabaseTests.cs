@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -40,13 +41,13 @@ namespace OfflineDVD.NET.Tests
 			using (var form = new frmOfflineDVD())
 			{
 				Assert.That(Call(form, "PrepareData"), Is.True);
-				Assert.That(Field<System.Collections.Generic.List<Study>>(form, "colStudies").Select(s => s.StudyID), Is.EqualTo(new[] { "4" }));
-				Assert.That(Field<System.Collections.Generic.List<Study>>(form, "colStudies2").Select(s => s.StudyID), Is.EqualTo(new[] { "1", "2" }));
+				Assert.That(Field<List<Study>>(form, "colStudies").Select(s => s.StudyID), Is.EqualTo(new[] { "4" }));
+				Assert.That(Field<List<Study>>(form, "colStudies2").Select(s => s.StudyID), Is.EqualTo(new[] { "1", "2" }));
 			}
 			var batch1 = Directory.GetFiles(Path.Combine(temp, "DVD", "1")).Select(Path.GetFileName).ToList();
 			var batch2 = Directory.GetFiles(Path.Combine(temp, "DVD", "2")).Select(Path.GetFileName).ToList();
 			Assert.That(batch1, Has.Count.EqualTo(1).And.All.Match("^[0-9A-F]{8}$"));
-			Assert.That(batch2.Where(name => name != "notes.txt"), Has.Exactly(2).Matches<string>(name => System.Text.RegularExpressions.Regex.IsMatch(name, "^[0-9A-F]{8}$")));
+			Assert.That(batch2.Where(name => name != "notes.txt").ToList(), Has.Count.EqualTo(2).And.All.Match("^[0-9A-F]{8}$"));
 			Assert.That(batch2, Has.Count.EqualTo(3));
 		}
 
