@@ -1116,6 +1116,7 @@ namespace OfflineDVD.NET
 									catch
 									{
 										flag3 = false;
+										break;
 									}
 								}
 								pbMain.Value += 20;

@@ -49,6 +49,15 @@ namespace OfflineDVD.NET.Tests
 			Assert.That(batch1, Has.Count.EqualTo(1).And.All.Match("^[0-9A-F]{8}$"));
 			Assert.That(batch2.Where(name => name != "notes.txt").ToList(), Has.Count.EqualTo(2).And.All.Match("^[0-9A-F]{8}$"));
 			Assert.That(batch2, Has.Count.EqualTo(3));
+			// A study file that cannot be read, here a socket, fails the batch although the next
+			// study copies.
+			string socket = Path.Combine(Work, "archive", "S1", "ipc.sock");
+			Run("python3", "-c \"import socket; socket.socket(socket.AF_UNIX).bind('" + socket + "')\"");
+			using (var form = new frmOfflineDVD())
+			{
+				Assert.That(Call(form, "PrepareData"), Is.False);
+			}
+			File.Delete(socket);
 		}
 
 		[Test]

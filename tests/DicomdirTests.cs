@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using NUnit.Framework;
 using static OfflineDVD.NET.Tests.Harness;
@@ -23,17 +22,6 @@ namespace OfflineDVD.NET.Tests
 				Assert.That(Call(form, "CreateDicomDIR2", dvd + "\\"), Is.EqualTo(new FileInfo(Path.Combine(dvd, "Dicomdir")).Length).And.GreaterThan(0));
 			}
 			Assert.That(Run("dcmdump", Path.Combine(dvd, "Dicomdir")), Does.Contain(@"[1\00000001]").And.Contain(@"[2\00000002]"));
-		}
-
-		private static string Run(string program, string arguments)
-		{
-			using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
-			{
-				string output = process.StandardOutput.ReadToEnd();
-				process.WaitForExit();
-				Assert.That(process.ExitCode, Is.Zero, program + " " + arguments);
-				return output;
-			}
 		}
 	}
 }

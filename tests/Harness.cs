@@ -81,6 +81,17 @@ namespace OfflineDVD.NET.Tests
 			}
 		}
 
+		public static string Run(string program, string arguments)
+		{
+			using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+			{
+				string output = process.StandardOutput.ReadToEnd();
+				process.WaitForExit();
+				Assert.That(process.ExitCode, Is.Zero, program + " " + arguments);
+				return output;
+			}
+		}
+
 		public static void Settings(string lines)
 		{
 			File.WriteAllText(Tools.GetApplicationPath() + "OfflineDVD.NET.ini", lines);
