@@ -955,6 +955,8 @@ namespace OfflineDVD.NET
 					bool flag9 = dataTable.Rows.Count == 0 && folder == 1U;
 					if (flag9)
 					{
+						sqlDataAdapter.Dispose();
+						sqlConnection.Close();
 						result = true;
 					}
 					else
@@ -1046,8 +1048,8 @@ namespace OfflineDVD.NET
 						bool flag16 = folder == 2U && num2 < max_dvd_size / 2.0 * (min_percent_fill / 100.0);
 						if (flag16)
 						{
-							Tools.DebugLog("DVD size is: " + (max_dvd_size * (min_percent_fill / 100.0)));
-							MessageBox.Show(string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, min_percent_fill, max_dvd_size * (min_percent_fill / 100.0) / 1000000.0), "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+							Tools.DebugLog("DVD size is: " + (max_dvd_size / 2.0 * (min_percent_fill / 100.0)));
+							MessageBox.Show(string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, min_percent_fill, max_dvd_size / 2.0 * (min_percent_fill / 100.0) / 1000000.0), "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 							CleanUp();
 							lblCur.Text = "";
 							lblInfo.Text = "";
@@ -1574,7 +1576,11 @@ namespace OfflineDVD.NET
 				if (flag2)
 				{
 					ReleaseIFsiItems(fileSystemImage.Root);
-					Marshal.ReleaseComObject(fileSystemImageResult);
+					if (fileSystemImageResult != null)
+					{
+						Marshal.ReleaseComObject(fileSystemImageResult);
+						fileSystemImageResult = null;
+					}
 					Marshal.ReleaseComObject(fileSystemImage);
 					fileSystemImage = null;
 				}

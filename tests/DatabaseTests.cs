@@ -83,7 +83,7 @@ namespace OfflineDVD.NET.Tests
 				Assert.That(boxes.Texts, Is.EqualTo(new[]
 				{
 					string.Format(Strings.ConnectionTo0CouldNotBeEstablished, "127.0.0.1,1"),
-					string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, 50, 0.475),
+					string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, 50, 0.2375),
 					Strings.NoMoreStudiesAvailableForTheCurrentSettings
 				}));
 			}
