@@ -831,7 +831,9 @@ namespace OfflineDVD.NET
 
 		private bool PrepareDataToBurn2(uint folder)
 		{
+			// CleanUp re-enables Start, which stays disabled while Start gathers and burns.
 			CleanUp();
+			cmdStart.Enabled = false;
 			bool flag = folder == 1U;
 			if (flag)
 			{
@@ -1300,7 +1302,8 @@ namespace OfflineDVD.NET
 
 		/// <summary>
 		/// Order: clear staging, gather both batches, build the DICOMDIR, burn. Both buttons are
-		/// re-enabled only when gathering fails. After a burn, CleanUp re-enables them.
+		/// re-enabled when gathering fails, and Start when the burn does not start. After a burn,
+		/// CleanUp re-enables them.
 		/// </summary>
 		private void cmdStart_Click(object sender, EventArgs e)
 		{
@@ -1321,7 +1324,7 @@ namespace OfflineDVD.NET
 				// The DICOMDIR is built after both batches are staged and before the burn starts.
 				// Its return value is not checked.
 				CreateDicomDIR2(clsINI.TempPath + "\\DVD\\");
-				CreateDVD(path);
+				cmdStart.Enabled = !CreateDVD(path);
 			}
 		}
 
@@ -1473,9 +1476,9 @@ namespace OfflineDVD.NET
 				lblCur.Text = Strings.TwoBackupCopiesCreated;
 				lblInfo.Text = "";
 				lblCur.Text = "Aktualisierung...";
-				UpdateDatabase();
+				bool flag2 = UpdateDatabase();
 				lblCur.Text = "";
-				lblInfo.Text = Strings.DoneWithBackupPressStartForNextBatchOrExitApplication;
+				lblInfo.Text = flag2 ? Strings.DoneWithBackupPressStartForNextBatchOrExitApplication : "";
 				CleanUp();
 			}
 		}
@@ -1498,17 +1501,24 @@ namespace OfflineDVD.NET
 			return result;
 		}
 
-		private void UpdateDatabase()
+		/// <summary>
+		/// Returns false, after showing why, when the database cannot be reached.
+		/// </summary>
+		private bool UpdateDatabase()
 		{
 			int num = 0;
 			var sqlConnection = new System.Data.SqlClient.SqlConnection(clsINI.ConString);
 			try
 			{
+				// A pooled connection from the gathering may have been dropped during the burn, so
+				// Open makes a new one.
+				System.Data.SqlClient.SqlConnection.ClearPool(sqlConnection);
 				sqlConnection.Open();
 			}
 			catch
 			{
-				return;
+				MessageBox.Show(string.Format(Strings.ConnectionTo0CouldNotBeEstablished, clsINI.Server), "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				return false;
 			}
 			pbGatherData.Value = 0;
 			foreach (Study studies in colStudies)
@@ -1556,6 +1566,7 @@ namespace OfflineDVD.NET
 			UpdateLastNumbers();
 			MessageBox.Show("DVD Nummer: " + LastMediaNr);
 			Tools.RestartMe();
+			return true;
 		}
 
 		/// <summary>

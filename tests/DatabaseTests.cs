@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -27,7 +28,7 @@ namespace OfflineDVD.NET.Tests
 			}
 			File.WriteAllText(Path.Combine(archive, "S1", "notes.txt"), "not DICOM");
 			temp = Path.Combine(Work, "temp-" + TestContext.CurrentContext.Test.MethodName);
-			Settings("DVDSize=1\nRejectThreshold=10\nTempPath=" + temp + "\nConString=" + ConString);
+			Settings("BurnerID=0\nDVDSize=1\nRejectThreshold=10\nTempPath=" + temp + "\nConString=" + ConString);
 			File.WriteAllText(Tools.GetApplicationPath() + "LastMediaNr", "5");
 			Sql("DELETE FROM tblStudies");
 			Sql("DELETE FROM tblArchivePathes");
@@ -80,12 +81,51 @@ namespace OfflineDVD.NET.Tests
 				clsINI.RejectThreshold = "0";
 				start.PerformClick();
 				Assert.That(start.Enabled);
+				Sql("UPDATE tblStudies SET StudyDirectory2 = NULL");
+				Field<ComboBox>(form, "cmdBurners").SelectedIndex = -1;
+				start.PerformClick();
+				Assert.That(start.Enabled);
 				Assert.That(boxes.Texts, Is.EqualTo(new[]
 				{
 					string.Format(Strings.ConnectionTo0CouldNotBeEstablished, "127.0.0.1,1"),
 					string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, 50, 0.2375),
-					Strings.NoMoreStudiesAvailableForTheCurrentSettings
+					Strings.NoMoreStudiesAvailableForTheCurrentSettings,
+					Strings.PleaseSelectARecorder
 				}));
+			}
+		}
+
+		[Test]
+		public void StartStaysDisabledWhileItBurnsAndShowsADatabaseLostMeanwhile()
+		{
+			Sql("INSERT INTO tblStudies VALUES (1, 1, 'S1', NULL), (2, 1, 'S2', NULL)");
+			File.WriteAllBytes(Path.Combine(Drives, "D", "disc.iso"), new byte[0]);
+			string conString;
+			var server = Server(out conString);
+			clsINI.ConString = conString + ";Connect Timeout=5";
+			using (var boxes = new MessageBoxes())
+			using (var form = new frmOfflineDVD())
+			{
+				form.Show();
+				var start = Field<Button>(form, "cmdStart");
+				var whileGathering = new List<bool>();
+				using (var timer = new Timer { Interval = 1 })
+				{
+					timer.Tick += delegate { whileGathering.Add(start.Enabled); };
+					timer.Start();
+					start.PerformClick();
+				}
+				server.Kill();
+				Assert.That(whileGathering, Is.Not.Empty.And.All.False);
+				Assert.That(Field<BackgroundWorker>(form, "backgroundWorkerWrite").IsBusy);
+				Assert.That(start.Enabled, Is.False);
+				for (int i = 0; i < 3000 && !start.Enabled; i++)
+				{
+					Application.DoEvents();
+					System.Threading.Thread.Sleep(20);
+				}
+				Assert.That(boxes.Texts, Is.EqualTo(new[] { string.Format(Strings.ConnectionTo0CouldNotBeEstablished, clsINI.Server) }));
+				Assert.That(Field<Label>(form, "lblInfo").Text, Is.Empty);
 			}
 		}
 	}

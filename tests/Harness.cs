@@ -40,17 +40,26 @@ namespace OfflineDVD.NET.Tests
 			Directory.CreateDirectory(Path.Combine(Drives, "D"));
 			Directory.CreateDirectory(Path.Combine(Drives, "E"));
 			Environment.SetEnvironmentVariable("OFFLINEDVD_DRIVES", Drives);
+			server = Server(out ConString);
+		}
+
+		/// <summary>
+		/// Starts a SQL Server stand-in on a free port, on the run's archive database.
+		/// </summary>
+		public static Process Server(out string conString)
+		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
 			string script = Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../../stubs/sqlserver.py");
-			server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port " + port + " --db \"" + Work + "/archive.sqlite\"") { UseShellExecute = false });
-			ConString = "Data Source=127.0.0.1," + port + ";Initial Catalog=Archive;User ID=offlinedvd;Password=offlinedvd";
+			var process = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port " + port + " --db \"" + Work + "/archive.sqlite\"") { UseShellExecute = false });
+			conString = "Data Source=127.0.0.1," + port + ";Initial Catalog=Archive;User ID=offlinedvd;Password=offlinedvd";
 			for (int i = 0; i < 100 && !Answers(port); i++)
 			{
 				Thread.Sleep(100);
 			}
+			return process;
 		}
 
 		[OneTimeTearDown]
