@@ -1562,8 +1562,12 @@ namespace OfflineDVD.NET
 				sqlConnection.Close();
 			}
 			// The counter file is written before Tools.RestartMe is called, so the next run starts
-			// from the new number.
-			UpdateLastNumbers();
+			// from the new number. When it cannot be written, the user is told to write it.
+			bool flag2 = !UpdateLastNumbers();
+			if (flag2)
+			{
+				MessageBox.Show(string.Format(Strings.TheDiscNumber0CouldNotBeWrittenTo1, LastMediaNr, Tools.GetApplicationPath() + "LastMediaNr"), "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			}
 			MessageBox.Show("DVD Nummer: " + LastMediaNr);
 			Tools.RestartMe();
 			return true;
