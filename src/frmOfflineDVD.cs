@@ -42,8 +42,7 @@ namespace OfflineDVD.NET
 				formc.TopMost = true;
 				formc.Show(this);
 				Application.DoEvents();
-				bool flag = backgroundWorkerWrite.IsBusy;
-				if (flag)
+				if (backgroundWorkerWrite.IsBusy)
 				{
 					backgroundWorkerWrite.CancelAsync();
 				}
@@ -177,12 +176,10 @@ namespace OfflineDVD.NET
 			fileSystemImage.VolumeName = "DVD" + LastMediaNr + "|DVD" + (LastMediaNr + 1);
 			fileSystemImage.Root.AddTree(sourcePath, false);
 			IStream imageStream = fileSystemImage.CreateResultImage().ImageStream;
-			bool flag = imageStream != null;
-			if (flag)
+			if (imageStream != null)
 			{
 				imageStream.Stat(out var statstg, 1);
-				bool flag2 = SHCreateStreamOnFile(isoImageFileFullPath, 4097U, out var mediaFileStream) == 0U && mediaFileStream != null;
-				if (flag2)
+				if (SHCreateStreamOnFile(isoImageFileFullPath, 4097U, out var mediaFileStream) == 0U && mediaFileStream != null)
 				{
 					IntPtr pcbWritten = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(long)));
 					IntPtr pcbRead = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(long)));
@@ -198,8 +195,7 @@ namespace OfflineDVD.NET
 						Marshal.ReleaseComObject(mediaFileStream);
 						Marshal.FreeHGlobal(pcbWritten);
 						Marshal.FreeHGlobal(pcbRead);
-						bool flag3 = imageStream != null;
-						if (flag3)
+						if (imageStream != null)
 						{
 							Marshal.ReleaseComObject(imageStream);
 						}
@@ -223,13 +219,11 @@ namespace OfflineDVD.NET
 				discFormatData.ClientName = "BurnMedia";
 				discFormatData.ForceMediaToBeClosed = _closeMedia;
 				WaitUntilWriterReady(discFormatData);
-				bool flag = bCancel;
-				if (flag)
+				if (bCancel)
 				{
 					return -1;
 				}
-				bool flag2 = !discFormatData.IsCurrentMediaSupported(msftDiscRecorder);
-				if (flag2)
+				if (!discFormatData.IsCurrentMediaSupported(msftDiscRecorder))
 				{
 					return -1;
 				}
@@ -239,17 +233,14 @@ namespace OfflineDVD.NET
 				object[] array = null;
 				// Only media the drive reports as blank is accepted. Since the multisession array
 				// stays null, no earlier file system is imported.
-				bool flag3 = !discFormatData.MediaHeuristicallyBlank;
-				if (flag3)
+				if (!discFormatData.MediaHeuristicallyBlank)
 				{
 					MessageBox.Show(Strings.CurrentMediaIsNotBlankPleaseInsertABlankDVDDisc);
 					return -1;
 				}
-				bool flag4 = fileSystem == null;
-				if (flag4)
+				if (fileSystem == null)
 				{
-					bool flag5 = !CreateMediaFileSystem(burnData.rootDirectoryToBurn, msftDiscRecorder, array, out fileSystem);
-					if (flag5)
+					if (!CreateMediaFileSystem(burnData.rootDirectoryToBurn, msftDiscRecorder, array, out fileSystem))
 					{
 						return -1;
 					}
@@ -275,8 +266,7 @@ namespace OfflineDVD.NET
 					MessageBox.Show(ex.Message, "IDiscFormat2Data.Write failed", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				}
 				discFormatData.Update -= discFormatData_Update;
-				bool ejectMedia = _ejectMedia;
-				if (ejectMedia)
+				if (_ejectMedia)
 				{
 					// The disc is ejected after a failed write as well as after a successful one.
 					msftDiscRecorder.EjectMedia();
@@ -302,8 +292,7 @@ namespace OfflineDVD.NET
 		/// </summary>
 		private void discFormatData_Update(object sender, object progress)
 		{
-			bool cancellationPending = backgroundWorkerWrite.CancellationPending;
-			if (cancellationPending)
+			if (backgroundWorkerWrite.CancellationPending)
 			{
 				var msftDiscFormat2Data = (MsftDiscFormat2Data)sender;
 				msftDiscFormat2Data.CancelWrite();
@@ -359,8 +348,7 @@ namespace OfflineDVD.NET
 			{
 				var iFsiItem = iEnumerator.Current as IFsiItem;
 				var iFsiFileItem = iFsiItem as IFsiFileItem;
-				bool flag = iFsiFileItem != null;
-				if (flag)
+				if (iFsiFileItem != null)
 				{
 					try
 					{
@@ -392,8 +380,7 @@ namespace OfflineDVD.NET
 			try
 			{
 				msftDiscMaster = new MsftDiscMaster2();
-				bool flag = !msftDiscMaster.IsSupportedEnvironment;
-				if (!flag)
+				if (msftDiscMaster.IsSupportedEnvironment)
 				{
 					foreach (string text in msftDiscMaster)
 					{
@@ -408,8 +395,7 @@ namespace OfflineDVD.NET
 						{
 							flag2 = false;
 						}
-						bool flag3 = flag2;
-						if (!flag3)
+						if (!flag2)
 						{
 							continue;
 						}
@@ -430,8 +416,7 @@ namespace OfflineDVD.NET
 					}
 					catch
 					{
-						bool flag4 = colAvailableRecorders.Count != 0;
-						if (flag4)
+						if (colAvailableRecorders.Count != 0)
 						{
 							cmdBurners.SelectedIndex = 0;
 						}
@@ -444,8 +429,7 @@ namespace OfflineDVD.NET
 			}
 			finally
 			{
-				bool flag5 = msftDiscMaster != null;
-				if (flag5)
+				if (msftDiscMaster != null)
 				{
 					Marshal.ReleaseComObject(msftDiscMaster);
 				}
@@ -470,8 +454,7 @@ namespace OfflineDVD.NET
 				fileSystemImage.FileSystemsToCreate = FsiFileSystems.FsiFileSystemISO9660 | FsiFileSystems.FsiFileSystemJoliet;
 				fileSystemImage.VolumeName = "DVD" + (LastMediaNr + 1);
 				fileSystemImage.Update += fileSystemImage_Update;
-				bool flag = multisessionInterfaces != null;
-				if (flag)
+				if (multisessionInterfaces != null)
 				{
 					fileSystemImage.MultisessionInterfaces = multisessionInterfaces;
 					fileSystemImage.ImportFileSystem();
@@ -509,8 +492,7 @@ namespace OfflineDVD.NET
 				{
 					MessageBox.Show(this, ex.Message, "Create File System Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				};
-				bool invokeRequired = InvokeRequired;
-				if (invokeRequired)
+				if (InvokeRequired)
 				{
 					Invoke(method);
 				}
@@ -602,8 +584,7 @@ namespace OfflineDVD.NET
 			bool result = true;
 			try
 			{
-				bool flag = !Directory.Exists(path) && !path.Equals(string.Empty);
-				if (flag)
+				if (!Directory.Exists(path) && !path.Equals(string.Empty))
 				{
 					string[] array = path.Split('\\');
 					string text = array[0];
@@ -612,8 +593,7 @@ namespace OfflineDVD.NET
 					for (int i = num; i <= num2; i++)
 					{
 						text = text + "\\" + array[i];
-						bool flag2 = !Directory.Exists(text);
-						if (flag2)
+						if (!Directory.Exists(text))
 						{
 							Directory.CreateDirectory(text);
 						}
@@ -670,19 +650,16 @@ namespace OfflineDVD.NET
 			string text2 = tempPath + text + currentFolderNumber.ToString() + "\\";
 			string text3 = clsINI.TempPath;
 			DeleteFiles(text3);
-			bool flag2 = !CreateDirectory(text3);
-			if (flag2)
+			if (!CreateDirectory(text3))
 			{
 				return false;
 			}
-			bool flag3 = !CreateDirectory(text2);
-			if (flag3)
+			if (!CreateDirectory(text2))
 			{
 				return false;
 			}
 			LastMediaNr = 0;
-			bool flag4 = File.Exists(applicationPath + "LastMediaNr");
-			if (flag4)
+			if (File.Exists(applicationPath + "LastMediaNr"))
 			{
 				try
 				{
@@ -717,8 +694,7 @@ namespace OfflineDVD.NET
 			foreach (System.Data.DataRow dataRow in dataTable.Rows)
 			{
 				Application.DoEvents();
-				bool flag5 = bCancel;
-				if (flag5)
+				if (bCancel)
 				{
 					CleanUp();
 					sqlConnection.Close();
@@ -730,12 +706,10 @@ namespace OfflineDVD.NET
 				try
 				{
 					text4 = dataRow["ArchivePath"] + "\\" + dataRow["StudyDirectory1"];
-					bool flag6 = !Directory.Exists(text4);
-					if (flag6)
+					if (!Directory.Exists(text4))
 					{
 						text4 = dataRow["ArchiveUNC"] + "\\" + dataRow["StudyDirectory1"];
-						bool flag7 = !Directory.Exists(text4);
-						if (flag7)
+						if (!Directory.Exists(text4))
 						{
 							continue;
 						}
@@ -749,8 +723,7 @@ namespace OfflineDVD.NET
 				num2 += GetDirectorySize(text4);
 				Tools.DebugLog("Total size is: " + num2);
 				Application.DoEvents();
-				bool flag8 = num2 > max_dvd_size;
-				if (flag8)
+				if (num2 > max_dvd_size)
 				{
 					break;
 				}
@@ -767,8 +740,7 @@ namespace OfflineDVD.NET
 			sqlConnection.Close();
 			pbGatherData.Style = ProgressBarStyle.Blocks;
 			pbGatherData.Value = 0;
-			bool flag9 = num2 < max_dvd_size * (min_percent_fill / 100.0);
-			if (flag9)
+			if (num2 < max_dvd_size * (min_percent_fill / 100.0))
 			{
 				Tools.DebugLog("DVD size is: " + (max_dvd_size * (min_percent_fill / 100.0)));
 				MessageBox.Show(string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, min_percent_fill, max_dvd_size * (min_percent_fill / 100.0) / 1000000.0), "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -777,8 +749,7 @@ namespace OfflineDVD.NET
 				lblInfo.Text = "";
 				return false;
 			}
-			bool flag10 = colStudies.Count == 0;
-			if (flag10)
+			if (colStudies.Count == 0)
 			{
 				MessageBox.Show(Strings.NoMoreStudiesAvailableForTheCurrentSettings, "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				CleanUp();
@@ -789,8 +760,7 @@ namespace OfflineDVD.NET
 			long num4 = 0L;
 			foreach (Study studies in colStudies)
 			{
-				bool flag11 = bCancel;
-				if (flag11)
+				if (bCancel)
 				{
 					CleanUp();
 					return false;
@@ -808,11 +778,9 @@ namespace OfflineDVD.NET
 			pbMain.Value += 20;
 			long num5 = CreateDicomDIR(text2);
 			pbMain.Value += 20;
-			bool flag12 = num5 > 0L;
-			if (flag12)
+			if (num5 > 0L)
 			{
-				bool flag13 = bCancel;
-				if (flag13)
+				if (bCancel)
 				{
 					return false;
 				}
@@ -834,15 +802,13 @@ namespace OfflineDVD.NET
 			// CleanUp re-enables Start, which stays disabled while Start gathers and burns.
 			CleanUp();
 			cmdStart.Enabled = false;
-			bool flag = folder == 1U;
-			if (flag)
+			if (folder == 1U)
 			{
 				colStudies.Clear();
 			}
 			else
 			{
-				bool flag2 = folder == 2U;
-				if (flag2)
+				if (folder == 2U)
 				{
 					colStudies2.Clear();
 				}
@@ -883,24 +849,21 @@ namespace OfflineDVD.NET
 				"\\"
 			});
 			string tempPath = clsINI.TempPath;
-			bool flag4 = !CreateDirectory(tempPath);
 			bool result;
-			if (flag4)
+			if (!CreateDirectory(tempPath))
 			{
 				result = false;
 			}
 			else
 			{
-				bool flag5 = !CreateDirectory(text);
-				if (flag5)
+				if (!CreateDirectory(text))
 				{
 					result = false;
 				}
 				else
 				{
 					LastMediaNr = 0;
-					bool flag6 = File.Exists(applicationPath + "LastMediaNr");
-					if (flag6)
+					if (File.Exists(applicationPath + "LastMediaNr"))
 					{
 						try
 						{
@@ -936,8 +899,7 @@ namespace OfflineDVD.NET
 					}
 					else
 					{
-						bool flag8 = folder == 2U;
-						if (flag8)
+						if (folder == 2U)
 						{
 							text3 = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory1 NOT LIKE 'migrated%' AND IsNull(s.StudyDirectory2, '') = ''  ORDER BY s.StudyID";
 						}
@@ -954,8 +916,7 @@ namespace OfflineDVD.NET
 					// No rows for batch 1 counts as success, so batch 2 is still gathered. This
 					// happens when no study carries the previous disc's tag, such as on the first
 					// run.
-					bool flag9 = dataTable.Rows.Count == 0 && folder == 1U;
-					if (flag9)
+					if (dataTable.Rows.Count == 0 && folder == 1U)
 					{
 						sqlDataAdapter.Dispose();
 						sqlConnection.Close();
@@ -969,8 +930,7 @@ namespace OfflineDVD.NET
 							// DoEvents lets a Cancel click set bCancel while this loop runs on the
 							// UI thread.
 							Application.DoEvents();
-							bool flag10 = bCancel;
-							if (flag10)
+							if (bCancel)
 							{
 								CleanUp();
 								sqlConnection.Close();
@@ -986,12 +946,10 @@ namespace OfflineDVD.NET
 								// study found in neither, or whose row cannot be read, is skipped
 								// without counting toward the size.
 								text2 = dataRow["ArchivePath"] + "\\" + dataRow["StudyDirectory1"];
-								bool flag11 = !Directory.Exists(text2);
-								if (flag11)
+								if (!Directory.Exists(text2))
 								{
 									text2 = dataRow["ArchiveUNC"] + "\\" + dataRow["StudyDirectory1"];
-									bool flag12 = !Directory.Exists(text2);
-									if (flag12)
+									if (!Directory.Exists(text2))
 									{
 										continue;
 									}
@@ -1009,14 +967,12 @@ namespace OfflineDVD.NET
 							// 2.2325E+09 per batch. The study that would cross the limit is not
 							// added and ends the loop. Studies after it wait for a later run,
 							// taken in StudyID order.
-							bool flag13 = num2 > max_dvd_size / 2.0;
-							if (flag13)
+							if (num2 > max_dvd_size / 2.0)
 							{
 								break;
 							}
 							lblCur.Text = string.Format(Strings.TotalDataToCopy0MB, num2 / 1024L / 1024L);
-							bool flag14 = folder == 1U;
-							if (flag14)
+							if (folder == 1U)
 							{
 								colStudies.Add(new Study
 								{
@@ -1027,8 +983,7 @@ namespace OfflineDVD.NET
 							}
 							else
 							{
-								bool flag15 = folder == 2U;
-								if (flag15)
+								if (folder == 2U)
 								{
 									colStudies2.Add(new Study
 									{
@@ -1047,8 +1002,7 @@ namespace OfflineDVD.NET
 						// The minimum fill is only enforced for batch 2, measured against half the
 						// disc. With 10 % that is 223.25 MB. An empty or small batch 1 is
 						// accepted.
-						bool flag16 = folder == 2U && num2 < max_dvd_size / 2.0 * (min_percent_fill / 100.0);
-						if (flag16)
+						if (folder == 2U && num2 < max_dvd_size / 2.0 * (min_percent_fill / 100.0))
 						{
 							Tools.DebugLog("DVD size is: " + (max_dvd_size / 2.0 * (min_percent_fill / 100.0)));
 							MessageBox.Show(string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, min_percent_fill, max_dvd_size / 2.0 * (min_percent_fill / 100.0) / 1000000.0), "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -1059,8 +1013,7 @@ namespace OfflineDVD.NET
 						}
 						else
 						{
-							bool flag17 = folder == 2U && colStudies2.Count == 0;
-							if (flag17)
+							if (folder == 2U && colStudies2.Count == 0)
 							{
 								MessageBox.Show(Strings.NoMoreStudiesAvailableForTheCurrentSettings, "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 								CleanUp();
@@ -1072,8 +1025,7 @@ namespace OfflineDVD.NET
 								num3 = 0;
 								long num4 = 0L;
 								List<Study> list;
-								bool flag18 = folder == 1U;
-								if (flag18)
+								if (folder == 1U)
 								{
 									// A copy of the list is iterated.
 									list = new List<Study>(colStudies);
@@ -1084,8 +1036,7 @@ namespace OfflineDVD.NET
 								}
 								foreach (Study studies in list)
 								{
-									bool flag19 = bCancel;
-									if (flag19)
+									if (bCancel)
 									{
 										CleanUp();
 										result = false;
@@ -1101,8 +1052,7 @@ namespace OfflineDVD.NET
 										foreach (var fileInfo in fileInfos)
 										{
 											num4 += 1L;
-											bool flag20 = fileInfo.Name.ToUpper().EndsWith(".DCM");
-											if (flag20)
+											if (fileInfo.Name.ToUpper().EndsWith(".DCM"))
 											{
 												// DICOM files from all studies land in one flat
 												// folder, so each gets a fresh 8-character uppercase
@@ -1143,9 +1093,8 @@ namespace OfflineDVD.NET
 			path = path.TrimEnd("\\".ToCharArray());
 			string str = Tools.GetApplicationPath() + "\\dcmgpdir.exe";
 			string str2 = "+D \"" + path + "\\Dicomdir\" +F \"OFFLINE_DVD\" +I +Ipi +r  +id \"" + path + "\"";
-			bool flag = Tools.StartProcessWithSTDOut(str, str2);
 			long result;
-			if (flag)
+			if (Tools.StartProcessWithSTDOut(str, str2))
 			{
 				result = new FileInfo(path + "\\Dicomdir").Length;
 			}
@@ -1161,9 +1110,8 @@ namespace OfflineDVD.NET
 			// The name is the first 8 hex digits of a new GUID, uppercased. On the rare clash with
 			// an existing file it draws again recursively.
 			string text = Guid.NewGuid().ToString().Replace("-", "").Substring(0, 8).ToUpper();
-			bool flag = !File.Exists(Path.Combine(rootPath, text));
 			string result;
-			if (flag)
+			if (!File.Exists(Path.Combine(rootPath, text)))
 			{
 				result = text;
 			}
@@ -1220,8 +1168,7 @@ namespace OfflineDVD.NET
 			CreateDirectory(text);
 			var directoryInfo = new DirectoryInfo(sourceDir);
 			destDir = destDir + "\\" + directoryInfo.Name;
-			bool flag = !Directory.Exists(destDir);
-			if (flag)
+			if (!Directory.Exists(destDir))
 			{
 				Directory.CreateDirectory(destDir);
 			}
@@ -1230,16 +1177,14 @@ namespace OfflineDVD.NET
 				DeleteFiles(destDir);
 			}
 			var dicomImages = new DicomImages();
-			bool flag2 = !Directory.Exists(sourceDir);
 			long result;
-			if (flag2)
+			if (!Directory.Exists(sourceDir))
 			{
 				result = 0L;
 			}
 			else
 			{
-				bool flag3 = !Directory.Exists(destDir);
-				if (flag3)
+				if (!Directory.Exists(destDir))
 				{
 					result = 0L;
 				}
@@ -1252,8 +1197,7 @@ namespace OfflineDVD.NET
 					foreach (string text3 in array)
 					{
 						var fileInfo = new FileInfo(text3);
-						bool flag4 = fileInfo.Extension.ToUpper() == ".DCM";
-						if (flag4)
+						if (fileInfo.Extension.ToUpper() == ".DCM")
 						{
 							try
 							{
@@ -1270,8 +1214,7 @@ namespace OfflineDVD.NET
 						}
 						else
 						{
-							bool flag5 = fileInfo.Extension.ToUpper() == ".ZIP";
-							if (flag5)
+							if (fileInfo.Extension.ToUpper() == ".ZIP")
 							{
 								try
 								{
@@ -1314,8 +1257,7 @@ namespace OfflineDVD.NET
 			cmdStart.Enabled = false;
 			lblInfo.Text = "";
 			string path = clsINI.TempPath + "\\DVD\\";
-			bool flag = !PrepareData();
-			if (flag)
+			if (!PrepareData())
 			{
 				cmdStart.Enabled = (cmdCancel.Enabled = true);
 			}
@@ -1344,8 +1286,7 @@ namespace OfflineDVD.NET
 			foreach (Study studies in colStudies)
 			{
 				num += GetDirectorySize(studies.StudyDirectory);
-				bool flag = num >= max_dvd_size;
-				if (flag)
+				if (num >= max_dvd_size)
 				{
 					break;
 				}
@@ -1368,8 +1309,7 @@ namespace OfflineDVD.NET
 			// the percentage. A BurnData UserState comes from the write phase and the percentage
 			// is ignored.
 			var burnData = e.UserState as BurnData;
-			bool flag = burnData == null;
-			if (flag)
+			if (burnData == null)
 			{
 				pbGatherData.Value = e.ProgressPercentage;
 				lblInfo.Text = Strings.CreatingDiscImageFilesystem;
@@ -1377,15 +1317,13 @@ namespace OfflineDVD.NET
 			}
 			else
 			{
-				bool flag2 = burnData.task == BURN_MEDIA_TASK.BURN_MEDIA_TASK_FILE_SYSTEM;
-				if (flag2)
+				if (burnData.task == BURN_MEDIA_TASK.BURN_MEDIA_TASK_FILE_SYSTEM)
 				{
 					lblInfo.Text = burnData.statusMessage;
 				}
 				else
 				{
-					bool flag3 = burnData.task == BURN_MEDIA_TASK.BURN_MEDIA_TASK_WRITING;
-					if (flag3)
+					if (burnData.task == BURN_MEDIA_TASK.BURN_MEDIA_TASK_WRITING)
 					{
 						switch (burnData.currentAction)
 						{
@@ -1408,8 +1346,7 @@ namespace OfflineDVD.NET
 								// this gives 50. The product is taken in long, so it cannot
 								// overflow int before dividing.
 								long num = burnData.lastWrittenLba - burnData.startLba;
-								bool flag4 = num > 0L && burnData.sectorCount > 0L;
-								if (flag4)
+								if (num > 0L && burnData.sectorCount > 0L)
 								{
 									int num2 = (int)(100L * num / burnData.sectorCount);
 									lblInfo.Text = string.Format(Strings.Progress0, num2);
@@ -1441,8 +1378,7 @@ namespace OfflineDVD.NET
 		private void backgroundWorkerWrite_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			// DoBurning returns 0 only when Write succeeded.
-			bool flag = Convert.ToInt32(e.Result) == 0;
-			if (flag)
+			if (Convert.ToInt32(e.Result) == 0)
 			{
 				bFirstBurnDone = true;
 				pbMain.Value += 20;
@@ -1464,8 +1400,7 @@ namespace OfflineDVD.NET
 		{
 			// Disabled first, so the update runs once per burn.
 			TimerReady.Enabled = false;
-			bool flag = bCancel;
-			if (flag)
+			if (bCancel)
 			{
 				lblCur.Text = Strings.ProcessCancelledByUser;
 				lblInfo.Text = "";
@@ -1556,15 +1491,13 @@ namespace OfflineDVD.NET
 			// starting number.
 			LastMediaNr = LastMediaNr + 1;
 			pbGatherData.Value = 0;
-			bool flag = sqlConnection.State == System.Data.ConnectionState.Open;
-			if (flag)
+			if (sqlConnection.State == System.Data.ConnectionState.Open)
 			{
 				sqlConnection.Close();
 			}
 			// The counter file is written before Tools.RestartMe is called, so the next run starts
 			// from the new number. When it cannot be written, the user is told to write it.
-			bool flag2 = !UpdateLastNumbers();
-			if (flag2)
+			if (!UpdateLastNumbers())
 			{
 				MessageBox.Show(string.Format(Strings.TheDiscNumber0CouldNotBeWrittenTo1, LastMediaNr, Tools.GetApplicationPath() + "LastMediaNr"), "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
@@ -1581,14 +1514,12 @@ namespace OfflineDVD.NET
 		{
 			try
 			{
-				bool flag = fileSystem != null;
-				if (flag)
+				if (fileSystem != null)
 				{
 					Marshal.FinalReleaseComObject(fileSystem);
 					fileSystem = null;
 				}
-				bool flag2 = fileSystemImage != null;
-				if (flag2)
+				if (fileSystemImage != null)
 				{
 					ReleaseIFsiItems(fileSystemImage.Root);
 					if (fileSystemImageResult != null)
@@ -1606,8 +1537,7 @@ namespace OfflineDVD.NET
 				pbMain.Value = 0;
 				bFirstBurnDone = false;
 				bSecondBurnDone = false;
-				bool flag3 = bCancel;
-				if (flag3)
+				if (bCancel)
 				{
 					lblCur.Text = Strings.ProcessCancelledByUser;
 				}
