@@ -806,12 +806,9 @@ namespace OfflineDVD.NET
 			{
 				colStudies.Clear();
 			}
-			else
+			else if (folder == 2U)
 			{
-				if (folder == 2U)
-				{
-					colStudies2.Clear();
-				}
+				colStudies2.Clear();
 			}
 			lblCur.Text = Strings.PreparingFilesToBurn;
 			try
@@ -854,230 +851,218 @@ namespace OfflineDVD.NET
 			{
 				result = false;
 			}
+			else if (!CreateDirectory(text))
+			{
+				result = false;
+			}
 			else
 			{
-				if (!CreateDirectory(text))
+				LastMediaNr = 0;
+				if (File.Exists(applicationPath + "LastMediaNr"))
 				{
+					try
+					{
+						LastMediaNr = Convert.ToInt32(File.ReadAllText(applicationPath + "LastMediaNr"));
+						Tools.DebugLog("Last number read is: " + LastMediaNr);
+					}
+					catch (SystemException ex)
+					{
+						Tools.DebugLog(ex.Message);
+					}
+				}
+				var sqlConnection = new System.Data.SqlClient.SqlConnection(clsINI.ConString);
+				try
+				{
+					sqlConnection.Open();
+				}
+				catch
+				{
+					MessageBox.Show(string.Format(Strings.ConnectionTo0CouldNotBeEstablished, clsINI.Server), "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					result = false;
+					return result;
+				}
+				string text2 = "";
+				long num2 = 0L;
+				string text3 = "";
+				bool flag7 = folder == 1U;
+				if (flag7)
+				{
+					// Batch 1 re-reads the studies that the previous run put on disc
+					// LastMediaNr as batch 2. Those rows were tagged "DVD{n}". Burning them
+					// again onto disc n+1 puts every study on two consecutive discs.
+					text3 = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory2 = @StudyDirectory2 ORDER BY s.StudyID";
+				}
+				else if (folder == 2U)
+				{
+					text3 = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory1 NOT LIKE 'migrated%' AND IsNull(s.StudyDirectory2, '') = ''  ORDER BY s.StudyID";
+				}
+				var sqlCommand = new System.Data.SqlClient.SqlCommand(text3, sqlConnection);
+				if (flag7)
+				{
+					sqlCommand.Parameters.AddWithValue("@StudyDirectory2", "DVD" + LastMediaNr);
+				}
+				var dataTable = new System.Data.DataTable();
+				var sqlDataAdapter = new System.Data.SqlClient.SqlDataAdapter(sqlCommand);
+				sqlDataAdapter.Fill(dataTable);
+				int num3 = 0;
+				// No rows for batch 1 counts as success, so batch 2 is still gathered. This
+				// happens when no study carries the previous disc's tag, such as on the first
+				// run.
+				if (dataTable.Rows.Count == 0 && folder == 1U)
+				{
+					sqlDataAdapter.Dispose();
+					sqlConnection.Close();
+					result = true;
 				}
 				else
 				{
-					LastMediaNr = 0;
-					if (File.Exists(applicationPath + "LastMediaNr"))
+					Tools.DebugLog("To be archived records: " + dataTable.Rows.Count);
+					foreach (System.Data.DataRow dataRow in dataTable.Rows)
 					{
+						// DoEvents lets a Cancel click set bCancel while this loop runs on the
+						// UI thread.
+						Application.DoEvents();
+						if (bCancel)
+						{
+							CleanUp();
+							sqlConnection.Close();
+							result = false;
+							return result;
+						}
+						num3++;
+						pbGatherData.Value = num3 * 100 / dataTable.Rows.Count;
+						pbGatherData.Update();
 						try
 						{
-							LastMediaNr = Convert.ToInt32(File.ReadAllText(applicationPath + "LastMediaNr"));
-							Tools.DebugLog("Last number read is: " + LastMediaNr);
+							// The local archive path is tried first, then the UNC path. A
+							// study found in neither, or whose row cannot be read, is skipped
+							// without counting toward the size.
+							text2 = dataRow["ArchivePath"] + "\\" + dataRow["StudyDirectory1"];
+							if (!Directory.Exists(text2))
+							{
+								text2 = dataRow["ArchiveUNC"] + "\\" + dataRow["StudyDirectory1"];
+								if (!Directory.Exists(text2))
+								{
+									continue;
+								}
+							}
 						}
-						catch (SystemException ex)
+						catch
 						{
-							Tools.DebugLog(ex.Message);
+							continue;
+						}
+						Tools.DebugLog("Archive path is: " + text2);
+						num2 += GetDirectorySize(text2);
+						Tools.DebugLog("Total size is: " + num2);
+						Application.DoEvents();
+						// Each batch may fill half the disc. The default 4.465E+09 bytes gives
+						// 2.2325E+09 per batch. The study that would cross the limit is not
+						// added and ends the loop. Studies after it wait for a later run,
+						// taken in StudyID order.
+						if (num2 > max_dvd_size / 2.0)
+						{
+							break;
+						}
+						lblCur.Text = string.Format(Strings.TotalDataToCopy0MB, num2 / 1024L / 1024L);
+						if (folder == 1U)
+						{
+							colStudies.Add(new Study
+							{
+								StudyID = dataRow["StudyID"].ToString(),
+								StudyDirectory = dataRow["StudyDirectory1"].ToString(),
+								ArchivePath = text2
+							});
+						}
+						else if (folder == 2U)
+						{
+							colStudies2.Add(new Study
+							{
+								StudyID = dataRow["StudyID"].ToString(),
+								StudyDirectory = dataRow["StudyDirectory1"].ToString(),
+								ArchivePath = text2
+							});
 						}
 					}
-					var sqlConnection = new System.Data.SqlClient.SqlConnection(clsINI.ConString);
-					try
+					sqlDataAdapter.Dispose();
+					dataTable.Dispose();
+					sqlConnection.Close();
+					pbGatherData.Style = ProgressBarStyle.Blocks;
+					pbGatherData.Value = 0;
+					// The minimum fill is only enforced for batch 2, measured against half the
+					// disc. With 10 % that is 223.25 MB. An empty or small batch 1 is
+					// accepted.
+					if (folder == 2U && num2 < max_dvd_size / 2.0 * (min_percent_fill / 100.0))
 					{
-						sqlConnection.Open();
-					}
-					catch
-					{
-						MessageBox.Show(string.Format(Strings.ConnectionTo0CouldNotBeEstablished, clsINI.Server), "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+						Tools.DebugLog("DVD size is: " + (max_dvd_size / 2.0 * (min_percent_fill / 100.0)));
+						MessageBox.Show(string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, min_percent_fill, max_dvd_size / 2.0 * (min_percent_fill / 100.0) / 1000000.0), "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+						CleanUp();
+						lblCur.Text = "";
+						lblInfo.Text = "";
 						result = false;
-						return result;
 					}
-					string text2 = "";
-					long num2 = 0L;
-					string text3 = "";
-					bool flag7 = folder == 1U;
-					if (flag7)
+					else if (folder == 2U && colStudies2.Count == 0)
 					{
-						// Batch 1 re-reads the studies that the previous run put on disc
-						// LastMediaNr as batch 2. Those rows were tagged "DVD{n}". Burning them
-						// again onto disc n+1 puts every study on two consecutive discs.
-						text3 = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory2 = @StudyDirectory2 ORDER BY s.StudyID";
+						MessageBox.Show(Strings.NoMoreStudiesAvailableForTheCurrentSettings, "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+						CleanUp();
+						result = false;
 					}
 					else
 					{
-						if (folder == 2U)
+						Application.DoEvents();
+						num3 = 0;
+						long num4 = 0L;
+						List<Study> list;
+						if (folder == 1U)
 						{
-							text3 = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory1 NOT LIKE 'migrated%' AND IsNull(s.StudyDirectory2, '') = ''  ORDER BY s.StudyID";
+							// A copy of the list is iterated.
+							list = new List<Study>(colStudies);
 						}
-					}
-					var sqlCommand = new System.Data.SqlClient.SqlCommand(text3, sqlConnection);
-					if (flag7)
-					{
-						sqlCommand.Parameters.AddWithValue("@StudyDirectory2", "DVD" + LastMediaNr);
-					}
-					var dataTable = new System.Data.DataTable();
-					var sqlDataAdapter = new System.Data.SqlClient.SqlDataAdapter(sqlCommand);
-					sqlDataAdapter.Fill(dataTable);
-					int num3 = 0;
-					// No rows for batch 1 counts as success, so batch 2 is still gathered. This
-					// happens when no study carries the previous disc's tag, such as on the first
-					// run.
-					if (dataTable.Rows.Count == 0 && folder == 1U)
-					{
-						sqlDataAdapter.Dispose();
-						sqlConnection.Close();
-						result = true;
-					}
-					else
-					{
-						Tools.DebugLog("To be archived records: " + dataTable.Rows.Count);
-						foreach (System.Data.DataRow dataRow in dataTable.Rows)
+						else
 						{
-							// DoEvents lets a Cancel click set bCancel while this loop runs on the
-							// UI thread.
-							Application.DoEvents();
+							list = new List<Study>(colStudies2);
+						}
+						foreach (Study studies in list)
+						{
 							if (bCancel)
 							{
 								CleanUp();
-								sqlConnection.Close();
 								result = false;
 								return result;
 							}
 							num3++;
-							pbGatherData.Value = num3 * 100 / dataTable.Rows.Count;
+							pbGatherData.Value = num3 * 100 / list.Count;
 							pbGatherData.Update();
+							flag3 = true;
 							try
 							{
-								// The local archive path is tried first, then the UNC path. A
-								// study found in neither, or whose row cannot be read, is skipped
-								// without counting toward the size.
-								text2 = dataRow["ArchivePath"] + "\\" + dataRow["StudyDirectory1"];
-								if (!Directory.Exists(text2))
+								var fileInfos = new DirectoryInfo(studies.ArchivePath).GetFiles();
+								foreach (var fileInfo in fileInfos)
 								{
-									text2 = dataRow["ArchiveUNC"] + "\\" + dataRow["StudyDirectory1"];
-									if (!Directory.Exists(text2))
+									num4 += 1L;
+									if (fileInfo.Name.ToUpper().EndsWith(".DCM"))
 									{
-										continue;
+										// DICOM files from all studies land in one flat
+										// folder, so each gets a fresh 8-character uppercase
+										// name without extension. This avoids clashes
+										// between studies and keeps the names short enough
+										// for DICOMDIR file IDs.
+										fileInfo.CopyTo(text + CreateDicomDirName(text), true);
+									}
+									else
+									{
+										fileInfo.CopyTo(text + fileInfo.Name, true);
 									}
 								}
 							}
 							catch
 							{
-								continue;
-							}
-							Tools.DebugLog("Archive path is: " + text2);
-							num2 += GetDirectorySize(text2);
-							Tools.DebugLog("Total size is: " + num2);
-							Application.DoEvents();
-							// Each batch may fill half the disc. The default 4.465E+09 bytes gives
-							// 2.2325E+09 per batch. The study that would cross the limit is not
-							// added and ends the loop. Studies after it wait for a later run,
-							// taken in StudyID order.
-							if (num2 > max_dvd_size / 2.0)
-							{
+								flag3 = false;
 								break;
 							}
-							lblCur.Text = string.Format(Strings.TotalDataToCopy0MB, num2 / 1024L / 1024L);
-							if (folder == 1U)
-							{
-								colStudies.Add(new Study
-								{
-									StudyID = dataRow["StudyID"].ToString(),
-									StudyDirectory = dataRow["StudyDirectory1"].ToString(),
-									ArchivePath = text2
-								});
-							}
-							else
-							{
-								if (folder == 2U)
-								{
-									colStudies2.Add(new Study
-									{
-										StudyID = dataRow["StudyID"].ToString(),
-										StudyDirectory = dataRow["StudyDirectory1"].ToString(),
-										ArchivePath = text2
-									});
-								}
-							}
 						}
-						sqlDataAdapter.Dispose();
-						dataTable.Dispose();
-						sqlConnection.Close();
-						pbGatherData.Style = ProgressBarStyle.Blocks;
-						pbGatherData.Value = 0;
-						// The minimum fill is only enforced for batch 2, measured against half the
-						// disc. With 10 % that is 223.25 MB. An empty or small batch 1 is
-						// accepted.
-						if (folder == 2U && num2 < max_dvd_size / 2.0 * (min_percent_fill / 100.0))
-						{
-							Tools.DebugLog("DVD size is: " + (max_dvd_size / 2.0 * (min_percent_fill / 100.0)));
-							MessageBox.Show(string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, min_percent_fill, max_dvd_size / 2.0 * (min_percent_fill / 100.0) / 1000000.0), "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-							CleanUp();
-							lblCur.Text = "";
-							lblInfo.Text = "";
-							result = false;
-						}
-						else
-						{
-							if (folder == 2U && colStudies2.Count == 0)
-							{
-								MessageBox.Show(Strings.NoMoreStudiesAvailableForTheCurrentSettings, "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-								CleanUp();
-								result = false;
-							}
-							else
-							{
-								Application.DoEvents();
-								num3 = 0;
-								long num4 = 0L;
-								List<Study> list;
-								if (folder == 1U)
-								{
-									// A copy of the list is iterated.
-									list = new List<Study>(colStudies);
-								}
-								else
-								{
-									list = new List<Study>(colStudies2);
-								}
-								foreach (Study studies in list)
-								{
-									if (bCancel)
-									{
-										CleanUp();
-										result = false;
-										return result;
-									}
-									num3++;
-									pbGatherData.Value = num3 * 100 / list.Count;
-									pbGatherData.Update();
-									flag3 = true;
-									try
-									{
-										var fileInfos = new DirectoryInfo(studies.ArchivePath).GetFiles();
-										foreach (var fileInfo in fileInfos)
-										{
-											num4 += 1L;
-											if (fileInfo.Name.ToUpper().EndsWith(".DCM"))
-											{
-												// DICOM files from all studies land in one flat
-												// folder, so each gets a fresh 8-character uppercase
-												// name without extension. This avoids clashes
-												// between studies and keeps the names short enough
-												// for DICOMDIR file IDs.
-												fileInfo.CopyTo(text + CreateDicomDirName(text), true);
-											}
-											else
-											{
-												fileInfo.CopyTo(text + fileInfo.Name, true);
-											}
-										}
-									}
-									catch
-									{
-										flag3 = false;
-										break;
-									}
-								}
-								pbMain.Value += 20;
-								Marshal.ReleaseComObject(fileSystemObject);
-								result = flag3;
-							}
-						}
+						pbMain.Value += 20;
+						Marshal.ReleaseComObject(fileSystemObject);
+						result = flag3;
 					}
 				}
 			}
@@ -1182,63 +1167,57 @@ namespace OfflineDVD.NET
 			{
 				result = 0L;
 			}
+			else if (!Directory.Exists(destDir))
+			{
+				result = 0L;
+			}
 			else
 			{
-				if (!Directory.Exists(destDir))
+				long num = 0L;
+				string text2 = clsINI.Compress ? "1.2.840.10008.1.2.4.57" : "1.2.840.10008.1.2";
+				string[] files = Directory.GetFiles(sourceDir);
+				string[] array = files;
+				foreach (string text3 in array)
 				{
-					result = 0L;
-				}
-				else
-				{
-					long num = 0L;
-					string text2 = clsINI.Compress ? "1.2.840.10008.1.2.4.57" : "1.2.840.10008.1.2";
-					string[] files = Directory.GetFiles(sourceDir);
-					string[] array = files;
-					foreach (string text3 in array)
+					var fileInfo = new FileInfo(text3);
+					if (fileInfo.Extension.ToUpper() == ".DCM")
 					{
-						var fileInfo = new FileInfo(text3);
-						if (fileInfo.Extension.ToUpper() == ".DCM")
+						try
 						{
-							try
-							{
-								dicomImages.ReadFile(text3);
-								dicomImages[1].WriteFile(destDir + "\\" + fileInfo.Name, true, text2, 100);
-								num += fileInfo.Length;
-							}
-							catch
-							{
-								num = 0L;
-								Tools.ErrorLog("Could not read file " + text3);
-								break;
-							}
+							dicomImages.ReadFile(text3);
+							dicomImages[1].WriteFile(destDir + "\\" + fileInfo.Name, true, text2, 100);
+							num += fileInfo.Length;
 						}
-						else
+						catch
 						{
-							if (fileInfo.Extension.ToUpper() == ".ZIP")
-							{
-								try
-								{
-									ImageUnzip(text3, text);
-									dicomImages.ReadFile(text + "\\" + fileInfo.Name.Replace(fileInfo.Extension, ".dcm"));
-									dicomImages[1].WriteFile(destDir + "\\" + fileInfo.Name.Replace(fileInfo.Extension, ".dcm"), true, text2, 100);
-									fileInfo = new FileInfo(fileInfo.Name.Replace(fileInfo.Extension, ".dcm"));
-									num += fileInfo.Length;
-								}
-								catch
-								{
-									num = 0L;
-									Tools.ErrorLog(Strings.CouldNotReadFile + text3);
-									break;
-								}
-							}
+							num = 0L;
+							Tools.ErrorLog("Could not read file " + text3);
+							break;
 						}
-						dicomImages.Clear();
+					}
+					else if (fileInfo.Extension.ToUpper() == ".ZIP")
+					{
+						try
+						{
+							ImageUnzip(text3, text);
+							dicomImages.ReadFile(text + "\\" + fileInfo.Name.Replace(fileInfo.Extension, ".dcm"));
+							dicomImages[1].WriteFile(destDir + "\\" + fileInfo.Name.Replace(fileInfo.Extension, ".dcm"), true, text2, 100);
+							fileInfo = new FileInfo(fileInfo.Name.Replace(fileInfo.Extension, ".dcm"));
+							num += fileInfo.Length;
+						}
+						catch
+						{
+							num = 0L;
+							Tools.ErrorLog(Strings.CouldNotReadFile + text3);
+							break;
+						}
 					}
 					dicomImages.Clear();
-					DeleteFiles(text);
-					Marshal.ReleaseComObject(dicomImages);
-					result = num;
 				}
+				dicomImages.Clear();
+				DeleteFiles(text);
+				Marshal.ReleaseComObject(dicomImages);
+				result = num;
 			}
 			return result;
 		}
@@ -1321,54 +1300,51 @@ namespace OfflineDVD.NET
 				{
 					lblInfo.Text = burnData.statusMessage;
 				}
-				else
+				else if (burnData.task == BURN_MEDIA_TASK.BURN_MEDIA_TASK_WRITING)
 				{
-					if (burnData.task == BURN_MEDIA_TASK.BURN_MEDIA_TASK_WRITING)
+					switch (burnData.currentAction)
 					{
-						switch (burnData.currentAction)
+						case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_VALIDATING_MEDIA:
+							lblInfo.Text = Strings.ValidatingCurrentMedia;
+							break;
+						case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_FORMATTING_MEDIA:
+							lblInfo.Text = Strings.FormattingMedia;
+							break;
+						case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_INITIALIZING_HARDWARE:
+							lblInfo.Text = Strings.InitializingHardware;
+							break;
+						case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_CALIBRATING_POWER:
+							lblInfo.Text = Strings.OptimizingLaserIntensity;
+							break;
+						case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_WRITING_DATA:
 						{
-							case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_VALIDATING_MEDIA:
-								lblInfo.Text = Strings.ValidatingCurrentMedia;
-								break;
-							case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_FORMATTING_MEDIA:
-								lblInfo.Text = Strings.FormattingMedia;
-								break;
-							case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_INITIALIZING_HARDWARE:
-								lblInfo.Text = Strings.InitializingHardware;
-								break;
-							case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_CALIBRATING_POWER:
-								lblInfo.Text = Strings.OptimizingLaserIntensity;
-								break;
-							case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_WRITING_DATA:
+							// Percent written = (lastWrittenLba - startLba) * 100 /
+							// sectorCount. With start 0, last 1,000,000 and count 2,000,000
+							// this gives 50. The product is taken in long, so it cannot
+							// overflow int before dividing.
+							long num = burnData.lastWrittenLba - burnData.startLba;
+							if (num > 0L && burnData.sectorCount > 0L)
 							{
-								// Percent written = (lastWrittenLba - startLba) * 100 /
-								// sectorCount. With start 0, last 1,000,000 and count 2,000,000
-								// this gives 50. The product is taken in long, so it cannot
-								// overflow int before dividing.
-								long num = burnData.lastWrittenLba - burnData.startLba;
-								if (num > 0L && burnData.sectorCount > 0L)
-								{
-									int num2 = (int)(100L * num / burnData.sectorCount);
-									lblInfo.Text = string.Format(Strings.Progress0, num2);
-									pbGatherData.Value = num2;
-								}
-								else
-								{
-									lblInfo.Text = Strings.Progress01;
-									pbGatherData.Value = 0;
-								}
-								break;
+								int num2 = (int)(100L * num / burnData.sectorCount);
+								lblInfo.Text = string.Format(Strings.Progress0, num2);
+								pbGatherData.Value = num2;
 							}
-							case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_FINALIZATION:
-								lblInfo.Text = Strings.FinalizingWriting;
-								break;
-							case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_COMPLETED:
-								lblInfo.Text = Strings.Completed;
-								break;
-							case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_VERIFYING:
-								lblInfo.Text = Strings.Verifying;
-								break;
+							else
+							{
+								lblInfo.Text = Strings.Progress01;
+								pbGatherData.Value = 0;
+							}
+							break;
 						}
+						case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_FINALIZATION:
+							lblInfo.Text = Strings.FinalizingWriting;
+							break;
+						case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_COMPLETED:
+							lblInfo.Text = Strings.Completed;
+							break;
+						case IMAPI_FORMAT2_DATA_WRITE_ACTION.IMAPI_FORMAT2_DATA_WRITE_ACTION_VERIFYING:
+							lblInfo.Text = Strings.Verifying;
+							break;
 					}
 				}
 				Application.DoEvents();
