@@ -462,17 +462,15 @@ namespace OfflineDVD.NET
 				var root = fileSystemImage.Root;
 				string[] files = Directory.GetFiles(rootPathToBurn);
 				string[] directories = Directory.GetDirectories(rootPathToBurn);
-				string[] array = directories;
 				// Subfolders (the batch folders) are added as whole trees first, then loose
 				// top-level files such as the DICOMDIR.
-				foreach (var text in array)
+				foreach (var text in directories)
 				{
 					var directoryItem = new DirectoryItem(text);
 					directoryItem.AddToFileSystem(root);
 				}
 				int num = 0;
-				string[] array2 = files;
-				foreach (var text2 in array2)
+				foreach (var text2 in files)
 				{
 					var fileItem = new FileItem(text2);
 					fileItem.AddToFileSystem(root);
@@ -838,13 +836,7 @@ namespace OfflineDVD.NET
 			bool flag3 = false;
 			string applicationPath = Tools.GetApplicationPath();
 			FileSystemObject fileSystemObject = new FileSystemObject();
-			string text = string.Concat(new object[]
-			{
-				clsINI.TempPath,
-				"\\DVD\\",
-				folder,
-				"\\"
-			});
+			string text = clsINI.TempPath + "\\DVD\\" + folder + "\\";
 			string tempPath = clsINI.TempPath;
 			bool result;
 			if (!CreateDirectory(tempPath))
@@ -878,8 +870,7 @@ namespace OfflineDVD.NET
 				catch
 				{
 					MessageBox.Show(string.Format(Strings.ConnectionTo0CouldNotBeEstablished, clsINI.Server), "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-					result = false;
-					return result;
+					return false;
 				}
 				string text2 = "";
 				long num2 = 0L;
@@ -926,8 +917,7 @@ namespace OfflineDVD.NET
 						{
 							CleanUp();
 							sqlConnection.Close();
-							result = false;
-							return result;
+							return false;
 						}
 						num3++;
 						pbGatherData.Value = num3 * 100 / dataTable.Rows.Count;
@@ -1026,8 +1016,7 @@ namespace OfflineDVD.NET
 							if (bCancel)
 							{
 								CleanUp();
-								result = false;
-								return result;
+								return false;
 							}
 							num3++;
 							pbGatherData.Value = num3 * 100 / list.Count;
@@ -1122,7 +1111,7 @@ namespace OfflineDVD.NET
 				foreach (string text in files)
 				{
 					var dicomImage = dicomImages.ReadFile(text);
-					var dicomDataSets2 = dicomDataSets.AddToDirectory(dicomImages[1], Path.GetFileName(text), ((DicomImage)dicomImages[1]).ReceivedSyntax);
+					var dicomDataSets2 = dicomDataSets.AddToDirectory(dicomImages[1], Path.GetFileName(text), dicomImages[1].ReceivedSyntax);
 					Marshal.ReleaseComObject(dicomDataSets2);
 					dicomDataSets2 = null;
 					dicomImages.Clear();
@@ -1238,7 +1227,7 @@ namespace OfflineDVD.NET
 			string path = clsINI.TempPath + "\\DVD\\";
 			if (!PrepareData())
 			{
-				cmdStart.Enabled = (cmdCancel.Enabled = true);
+				cmdStart.Enabled = cmdCancel.Enabled = true;
 			}
 			else
 			{
@@ -1396,7 +1385,6 @@ namespace OfflineDVD.NET
 
 		private bool UpdateLastNumbers()
 		{
-			bool result;
 			try
 			{
 				string contents = LastMediaNr.ToString();
@@ -1405,11 +1393,9 @@ namespace OfflineDVD.NET
 			catch (SystemException ex)
 			{
 				Tools.DebugLog(ex.Message);
-				result = false;
-				return result;
+				return false;
 			}
-			result = true;
-			return result;
+			return true;
 		}
 
 		/// <summary>
