@@ -36,11 +36,11 @@ namespace OfflineDVD.NET
 
 		private void frmOfflineDVD_FormClosing(object sender, FormClosingEventArgs e)
 		{
-			using (var formc = new Forms.fNot())
+			using (var waitForm = new Forms.fNot())
 			{
-				formc.StartPosition = FormStartPosition.CenterScreen;
-				formc.TopMost = true;
-				formc.Show(this);
+				waitForm.StartPosition = FormStartPosition.CenterScreen;
+				waitForm.TopMost = true;
+				waitForm.Show(this);
 				Application.DoEvents();
 				if (backgroundWorkerWrite.IsBusy)
 				{
@@ -63,10 +63,10 @@ namespace OfflineDVD.NET
 
 		private void configureToolStripMenuItem_Click(object sender, EventArgs e)
 		{
-			using (var formc = new Forms.fConfig())
+			using (var configForm = new Forms.fConfig())
 			{
-				formc.StartPosition = FormStartPosition.CenterParent;
-				formc.ShowDialog(this);
+				configForm.StartPosition = FormStartPosition.CenterParent;
+				configForm.ShowDialog(this);
 			}
 		}
 
@@ -84,14 +84,14 @@ namespace OfflineDVD.NET
 
 		private void WaitUntilWriterReady(MsftDiscFormat2Data discFormatData)
 		{
-			string text = string.Format(Strings.BurnerNotReadyInsertBlankDVDAndLabelIt0AfterBurningOrCancelTheProcess, (LastMediaNr + 1).ToString());
+			string message = string.Format(Strings.BurnerNotReadyInsertBlankDVDAndLabelIt0AfterBurningOrCancelTheProcess, (LastMediaNr + 1).ToString());
 			// GetDiscStatus returns -1 while reading the media status throws, such as with no disc
 			// inserted. Pressing Cancel sets bCancel, so the next check returns 0 and ends the
 			// loop. DoBurning then returns -1.
 			while (GetDiscStatus(discFormatData) == -1)
 			{
-				var value = MessageBox.Show(text, "", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation);
-				bCancel = value == DialogResult.Cancel;
+				var answer = MessageBox.Show(message, "", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation);
+				bCancel = answer == DialogResult.Cancel;
 				Thread.Sleep(300);
 			}
 		}
@@ -100,14 +100,14 @@ namespace OfflineDVD.NET
 		/// Returns -1 when the status cannot be read and 0 after a cancel, which also asks the
 		/// worker to stop. Otherwise it returns the media status flags as an int.
 		/// </summary>
-		private int GetDiscStatus(MsftDiscFormat2Data disccFormatData)
+		private int GetDiscStatus(MsftDiscFormat2Data discFormatData)
 		{
 			int result;
 			try
 			{
 				if (!bCancel)
 				{
-					result = (int)disccFormatData.CurrentMediaStatus;
+					result = (int)discFormatData.CurrentMediaStatus;
 				}
 				else
 				{
@@ -230,7 +230,7 @@ namespace OfflineDVD.NET
 				// The disc is always closed, whatever _closeMedia held, so no further session can
 				// be appended.
 				discFormatData.ForceMediaToBeClosed = true;
-				object[] array = null;
+				object[] multisessionInterfaces = null;
 				// Only media the drive reports as blank is accepted. Since the multisession array
 				// stays null, no earlier file system is imported.
 				if (!discFormatData.MediaHeuristicallyBlank)
@@ -240,7 +240,7 @@ namespace OfflineDVD.NET
 				}
 				if (fileSystem == null)
 				{
-					if (!CreateMediaFileSystem(burnData.rootDirectoryToBurn, msftDiscRecorder, array, out fileSystem))
+					if (!CreateMediaFileSystem(burnData.rootDirectoryToBurn, msftDiscRecorder, multisessionInterfaces, out fileSystem))
 					{
 						return -1;
 					}
@@ -249,8 +249,8 @@ namespace OfflineDVD.NET
 				{
 					// A stream left from an earlier attempt is reused. It is rewound to the start
 					// (origin 0) so Write reads the whole image again.
-					var intPtr = Marshal.AllocCoTaskMem(8);
-					fileSystem.Seek(0L, 0, intPtr);
+					var newPosition = Marshal.AllocCoTaskMem(8);
+					fileSystem.Seek(0L, 0, newPosition);
 				}
 				discFormatData.Update += discFormatData_Update;
 				try
@@ -354,10 +354,10 @@ namespace OfflineDVD.NET
 					{
 						var data = iFsiFileItem.Data;
 						var iunknownForObject = Marshal.GetIUnknownForObject(data);
-						int num = Marshal.AddRef(iunknownForObject);
-						while (num > 0)
+						int refCount = Marshal.AddRef(iunknownForObject);
+						while (refCount > 0)
 						{
-							num = Marshal.Release(iunknownForObject);
+							refCount = Marshal.Release(iunknownForObject);
 						}
 						Marshal.FinalReleaseComObject(data);
 					}
@@ -382,27 +382,27 @@ namespace OfflineDVD.NET
 				msftDiscMaster = new MsftDiscMaster2();
 				if (msftDiscMaster.IsSupportedEnvironment)
 				{
-					foreach (string text in msftDiscMaster)
+					foreach (string uniqueRecorderId in msftDiscMaster)
 					{
 						var msftDiscRecorder = new MsftDiscRecorder2();
-						bool flag2 = true;
+						bool initialized = true;
 						try
 						{
 							// Drives whose recorder fails to initialise are left out of the list.
-							msftDiscRecorder.InitializeDiscRecorder(text);
+							msftDiscRecorder.InitializeDiscRecorder(uniqueRecorderId);
 						}
 						catch
 						{
-							flag2 = false;
+							initialized = false;
 						}
-						if (!flag2)
+						if (!initialized)
 						{
 							continue;
 						}
 						var recorder = new Recorder();
 						recorder.DriveLetter = msftDiscRecorder.VolumeName;
 						recorder.Vendor = msftDiscRecorder.VendorId;
-						recorder.UniqueRecorderID = text;
+						recorder.UniqueRecorderID = uniqueRecorderId;
 						recorder.Product = msftDiscRecorder.ProductId;
 						recorder.DiscRecorder = msftDiscRecorder;
 						colAvailableRecorders.Add(recorder);
@@ -464,19 +464,19 @@ namespace OfflineDVD.NET
 				string[] directories = Directory.GetDirectories(rootPathToBurn);
 				// Subfolders (the batch folders) are added as whole trees first, then loose
 				// top-level files such as the DICOMDIR.
-				foreach (var text in directories)
+				foreach (var directory in directories)
 				{
-					var directoryItem = new DirectoryItem(text);
+					var directoryItem = new DirectoryItem(directory);
 					directoryItem.AddToFileSystem(root);
 				}
-				int num = 0;
-				foreach (var text2 in files)
+				int filesAdded = 0;
+				foreach (var file in files)
 				{
-					var fileItem = new FileItem(text2);
+					var fileItem = new FileItem(file);
 					fileItem.AddToFileSystem(root);
 					// The value is 0 for the first file and below 100 for the last. files.Length
 					// cannot be zero inside the loop.
-					backgroundWorkerWrite.ReportProgress(num++ * 100 / files.Length, text2);
+					backgroundWorkerWrite.ReportProgress(filesAdded++ * 100 / files.Length, file);
 				}
 				fileSystemImage.Update -= fileSystemImage_Update;
 				fileSystemImageResult = fileSystemImage.CreateResultImage();
@@ -546,11 +546,11 @@ namespace OfflineDVD.NET
 		{
 			bool result = true;
 			string[] files = Directory.GetFiles(path, "*.*", SearchOption.AllDirectories);
-			foreach (string text in files)
+			foreach (string file in files)
 			{
 				try
 				{
-					File.Delete(text);
+					File.Delete(file);
 				}
 				catch
 				{
@@ -558,11 +558,11 @@ namespace OfflineDVD.NET
 				}
 			}
 			string[] directories = Directory.GetDirectories(path, "*", SearchOption.AllDirectories);
-			foreach (string text2 in directories)
+			foreach (string directory in directories)
 			{
 				try
 				{
-					Directory.Delete(text2, true);
+					Directory.Delete(directory, true);
 				}
 				catch
 				{
@@ -584,16 +584,16 @@ namespace OfflineDVD.NET
 			{
 				if (!Directory.Exists(path) && !path.Equals(string.Empty))
 				{
-					string[] array = path.Split('\\');
-					string text = array[0];
-					int num = 1;
-					int num2 = array.Length - 1;
-					for (int i = num; i <= num2; i++)
+					string[] parts = path.Split('\\');
+					string partialPath = parts[0];
+					int first = 1;
+					int last = parts.Length - 1;
+					for (int i = first; i <= last; i++)
 					{
-						text = text + "\\" + array[i];
-						if (!Directory.Exists(text))
+						partialPath = partialPath + "\\" + parts[i];
+						if (!Directory.Exists(partialPath))
 						{
-							Directory.CreateDirectory(text);
+							Directory.CreateDirectory(partialPath);
 						}
 					}
 				}
@@ -627,10 +627,10 @@ namespace OfflineDVD.NET
 			}
 			try
 			{
-				double num = Convert.ToDouble(clsINI.DVDSize);
-				if (num > 0.0)
+				double dvdSize = Convert.ToDouble(clsINI.DVDSize);
+				if (dvdSize > 0.0)
 				{
-					max_dvd_size = 0.95 * num * 1000000.0;
+					max_dvd_size = 0.95 * dvdSize * 1000000.0;
 				}
 			}
 			catch
@@ -639,20 +639,20 @@ namespace OfflineDVD.NET
 			pbGatherData.Style = ProgressBarStyle.Blocks;
 			lblCur.Text = Strings.ConnectingArchive;
 			Application.DoEvents();
-			bool flag = false;
+			bool prepared = false;
 			string applicationPath = Tools.GetApplicationPath();
 			FileSystemObject fileSystemObject = new FileSystemObject();
 			string tempPath = clsINI.TempPath;
-			string text = "\\DVD\\";
+			string dvdFolder = "\\DVD\\";
 			int currentFolderNumber = folderNumber++;
-			string text2 = tempPath + text + currentFolderNumber.ToString() + "\\";
-			string text3 = clsINI.TempPath;
-			DeleteFiles(text3);
-			if (!CreateDirectory(text3))
+			string folderPath = tempPath + dvdFolder + currentFolderNumber.ToString() + "\\";
+			string stagingRoot = clsINI.TempPath;
+			DeleteFiles(stagingRoot);
+			if (!CreateDirectory(stagingRoot))
 			{
 				return false;
 			}
-			if (!CreateDirectory(text2))
+			if (!CreateDirectory(folderPath))
 			{
 				return false;
 			}
@@ -680,14 +680,14 @@ namespace OfflineDVD.NET
 				MessageBox.Show(string.Format(Strings.ConnectionTo0CouldNotBeEstablished, clsINI.Server), "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				return false;
 			}
-			string text4 = "";
-			long num2 = 0L;
-			string text5 = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory1 NOT LIKE 'migrated%' AND IsNull(s.StudyDirectory2, '') = ''  ORDER BY s.StudyID";
-			var sqlCommand = new System.Data.SqlClient.SqlCommand(text5, sqlConnection);
+			string studyPath = "";
+			long totalSize = 0L;
+			string query = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory1 NOT LIKE 'migrated%' AND IsNull(s.StudyDirectory2, '') = ''  ORDER BY s.StudyID";
+			var sqlCommand = new System.Data.SqlClient.SqlCommand(query, sqlConnection);
 			var dataTable = new System.Data.DataTable();
 			var sqlDataAdapter = new System.Data.SqlClient.SqlDataAdapter(sqlCommand);
 			sqlDataAdapter.Fill(dataTable);
-			int num3 = 0;
+			int processed = 0;
 			Tools.DebugLog("To be archived records: " + dataTable.Rows.Count);
 			foreach (System.Data.DataRow dataRow in dataTable.Rows)
 			{
@@ -698,16 +698,16 @@ namespace OfflineDVD.NET
 					sqlConnection.Close();
 					return false;
 				}
-				num3++;
-				pbGatherData.Value = num3 * 100 / dataTable.Rows.Count;
+				processed++;
+				pbGatherData.Value = processed * 100 / dataTable.Rows.Count;
 				pbGatherData.Update();
 				try
 				{
-					text4 = dataRow["ArchivePath"] + "\\" + dataRow["StudyDirectory1"];
-					if (!Directory.Exists(text4))
+					studyPath = dataRow["ArchivePath"] + "\\" + dataRow["StudyDirectory1"];
+					if (!Directory.Exists(studyPath))
 					{
-						text4 = dataRow["ArchiveUNC"] + "\\" + dataRow["StudyDirectory1"];
-						if (!Directory.Exists(text4))
+						studyPath = dataRow["ArchiveUNC"] + "\\" + dataRow["StudyDirectory1"];
+						if (!Directory.Exists(studyPath))
 						{
 							continue;
 						}
@@ -717,20 +717,20 @@ namespace OfflineDVD.NET
 				{
 					continue;
 				}
-				Tools.DebugLog("Archive path is: " + text4);
-				num2 += GetDirectorySize(text4);
-				Tools.DebugLog("Total size is: " + num2);
+				Tools.DebugLog("Archive path is: " + studyPath);
+				totalSize += GetDirectorySize(studyPath);
+				Tools.DebugLog("Total size is: " + totalSize);
 				Application.DoEvents();
-				if (num2 > max_dvd_size)
+				if (totalSize > max_dvd_size)
 				{
 					break;
 				}
-				lblCur.Text = string.Format(Strings.TotalDataToCopy0MB, num2 / 1024L / 1024L);
+				lblCur.Text = string.Format(Strings.TotalDataToCopy0MB, totalSize / 1024L / 1024L);
 				colStudies.Add(new Study
 				{
 					StudyID = dataRow["StudyID"].ToString(),
 					StudyDirectory = dataRow["StudyDirectory1"].ToString(),
-					ArchivePath = text4
+					ArchivePath = studyPath
 				});
 			}
 			sqlDataAdapter.Dispose();
@@ -738,7 +738,7 @@ namespace OfflineDVD.NET
 			sqlConnection.Close();
 			pbGatherData.Style = ProgressBarStyle.Blocks;
 			pbGatherData.Value = 0;
-			if (num2 < max_dvd_size * (min_percent_fill / 100.0))
+			if (totalSize < max_dvd_size * (min_percent_fill / 100.0))
 			{
 				Tools.DebugLog("DVD size is: " + (max_dvd_size * (min_percent_fill / 100.0)));
 				MessageBox.Show(string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, min_percent_fill, max_dvd_size * (min_percent_fill / 100.0) / 1000000.0), "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -754,45 +754,45 @@ namespace OfflineDVD.NET
 				return false;
 			}
 			Application.DoEvents();
-			num3 = 0;
-			long num4 = 0L;
-			foreach (Study studies in colStudies)
+			processed = 0;
+			long fileCount = 0L;
+			foreach (Study study in colStudies)
 			{
 				if (bCancel)
 				{
 					CleanUp();
 					return false;
 				}
-				num3++;
-				pbGatherData.Value = num3 * 100 / colStudies.Count;
+				processed++;
+				pbGatherData.Value = processed * 100 / colStudies.Count;
 				pbGatherData.Update();
-				var files = fileSystemObject.GetFolder(studies.ArchivePath).Files;
+				var files = fileSystemObject.GetFolder(study.ArchivePath).Files;
 				foreach (Scripting.File file in files)
 				{
-					num4 += 1L;
-					file.Copy(text2 + file.Name, true);
+					fileCount += 1L;
+					file.Copy(folderPath + file.Name, true);
 				}
 			}
 			pbMain.Value += 20;
-			long num5 = CreateDicomDIR(text2);
+			long dicomDirSize = CreateDicomDIR(folderPath);
 			pbMain.Value += 20;
-			if (num5 > 0L)
+			if (dicomDirSize > 0L)
 			{
 				if (bCancel)
 				{
 					return false;
 				}
-				num2 += num5;
-				lblCur.Text = string.Format(Strings.TotalDataCopied0MB, num2 / 1024L / 1024L);
-				flag = true;
+				totalSize += dicomDirSize;
+				lblCur.Text = string.Format(Strings.TotalDataCopied0MB, totalSize / 1024L / 1024L);
+				prepared = true;
 			}
 			else
 			{
-				flag = false;
+				prepared = false;
 			}
 			Marshal.ReleaseComObject(fileSystemObject);
-			CreateDVD(text2);
-			return flag;
+			CreateDVD(folderPath);
+			return prepared;
 		}
 
 		private bool PrepareDataToBurn2(uint folder)
@@ -818,13 +818,13 @@ namespace OfflineDVD.NET
 			}
 			try
 			{
-				double num = Convert.ToDouble(clsINI.DVDSize);
-				if (num > 0.0)
+				double dvdSize = Convert.ToDouble(clsINI.DVDSize);
+				if (dvdSize > 0.0)
 				{
 					// DVDSize is read as decimal megabytes and only 95 % of it is used. A value of
 					// 4700 gives 0.95 * 4700 * 1e6 = 4.465E+09, the field default. A zero,
 					// negative or unparsable value keeps the previous limit.
-					max_dvd_size = 0.95 * num * 1000000.0;
+					max_dvd_size = 0.95 * dvdSize * 1000000.0;
 				}
 			}
 			catch
@@ -833,17 +833,17 @@ namespace OfflineDVD.NET
 			pbGatherData.Style = ProgressBarStyle.Blocks;
 			lblCur.Text = Strings.ConnectingArchive;
 			Application.DoEvents();
-			bool flag3 = false;
+			bool copied = false;
 			string applicationPath = Tools.GetApplicationPath();
 			FileSystemObject fileSystemObject = new FileSystemObject();
-			string text = clsINI.TempPath + "\\DVD\\" + folder + "\\";
+			string batchPath = clsINI.TempPath + "\\DVD\\" + folder + "\\";
 			string tempPath = clsINI.TempPath;
 			bool result;
 			if (!CreateDirectory(tempPath))
 			{
 				result = false;
 			}
-			else if (!CreateDirectory(text))
+			else if (!CreateDirectory(batchPath))
 			{
 				result = false;
 			}
@@ -872,30 +872,30 @@ namespace OfflineDVD.NET
 					MessageBox.Show(string.Format(Strings.ConnectionTo0CouldNotBeEstablished, clsINI.Server), "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					return false;
 				}
-				string text2 = "";
-				long num2 = 0L;
-				string text3 = "";
-				bool flag7 = folder == 1U;
-				if (flag7)
+				string studyPath = "";
+				long totalSize = 0L;
+				string query = "";
+				bool firstBatch = folder == 1U;
+				if (firstBatch)
 				{
 					// Batch 1 re-reads the studies that the previous run put on disc
 					// LastMediaNr as batch 2. Those rows were tagged "DVD{n}". Burning them
 					// again onto disc n+1 puts every study on two consecutive discs.
-					text3 = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory2 = @StudyDirectory2 ORDER BY s.StudyID";
+					query = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory2 = @StudyDirectory2 ORDER BY s.StudyID";
 				}
 				else if (folder == 2U)
 				{
-					text3 = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory1 NOT LIKE 'migrated%' AND IsNull(s.StudyDirectory2, '') = ''  ORDER BY s.StudyID";
+					query = "SELECT s.StudyID, a.ArchiveUNC, a.ArchivePath, s.StudyDirectory1 FROM tblStudies s INNER JOIN  tblArchivePathes a on s.FKeyArchiveID1=a.ArchiveID WHERE s.StudyDirectory1 NOT LIKE 'migrated%' AND IsNull(s.StudyDirectory2, '') = ''  ORDER BY s.StudyID";
 				}
-				var sqlCommand = new System.Data.SqlClient.SqlCommand(text3, sqlConnection);
-				if (flag7)
+				var sqlCommand = new System.Data.SqlClient.SqlCommand(query, sqlConnection);
+				if (firstBatch)
 				{
 					sqlCommand.Parameters.AddWithValue("@StudyDirectory2", "DVD" + LastMediaNr);
 				}
 				var dataTable = new System.Data.DataTable();
 				var sqlDataAdapter = new System.Data.SqlClient.SqlDataAdapter(sqlCommand);
 				sqlDataAdapter.Fill(dataTable);
-				int num3 = 0;
+				int processed = 0;
 				// No rows for batch 1 counts as success, so batch 2 is still gathered. This
 				// happens when no study carries the previous disc's tag, such as on the first
 				// run.
@@ -919,19 +919,19 @@ namespace OfflineDVD.NET
 							sqlConnection.Close();
 							return false;
 						}
-						num3++;
-						pbGatherData.Value = num3 * 100 / dataTable.Rows.Count;
+						processed++;
+						pbGatherData.Value = processed * 100 / dataTable.Rows.Count;
 						pbGatherData.Update();
 						try
 						{
 							// The local archive path is tried first, then the UNC path. A
 							// study found in neither, or whose row cannot be read, is skipped
 							// without counting toward the size.
-							text2 = dataRow["ArchivePath"] + "\\" + dataRow["StudyDirectory1"];
-							if (!Directory.Exists(text2))
+							studyPath = dataRow["ArchivePath"] + "\\" + dataRow["StudyDirectory1"];
+							if (!Directory.Exists(studyPath))
 							{
-								text2 = dataRow["ArchiveUNC"] + "\\" + dataRow["StudyDirectory1"];
-								if (!Directory.Exists(text2))
+								studyPath = dataRow["ArchiveUNC"] + "\\" + dataRow["StudyDirectory1"];
+								if (!Directory.Exists(studyPath))
 								{
 									continue;
 								}
@@ -941,26 +941,26 @@ namespace OfflineDVD.NET
 						{
 							continue;
 						}
-						Tools.DebugLog("Archive path is: " + text2);
-						num2 += GetDirectorySize(text2);
-						Tools.DebugLog("Total size is: " + num2);
+						Tools.DebugLog("Archive path is: " + studyPath);
+						totalSize += GetDirectorySize(studyPath);
+						Tools.DebugLog("Total size is: " + totalSize);
 						Application.DoEvents();
 						// Each batch may fill half the disc. The default 4.465E+09 bytes gives
 						// 2.2325E+09 per batch. The study that would cross the limit is not
 						// added and ends the loop. Studies after it wait for a later run,
 						// taken in StudyID order.
-						if (num2 > max_dvd_size / 2.0)
+						if (totalSize > max_dvd_size / 2.0)
 						{
 							break;
 						}
-						lblCur.Text = string.Format(Strings.TotalDataToCopy0MB, num2 / 1024L / 1024L);
+						lblCur.Text = string.Format(Strings.TotalDataToCopy0MB, totalSize / 1024L / 1024L);
 						if (folder == 1U)
 						{
 							colStudies.Add(new Study
 							{
 								StudyID = dataRow["StudyID"].ToString(),
 								StudyDirectory = dataRow["StudyDirectory1"].ToString(),
-								ArchivePath = text2
+								ArchivePath = studyPath
 							});
 						}
 						else if (folder == 2U)
@@ -969,7 +969,7 @@ namespace OfflineDVD.NET
 							{
 								StudyID = dataRow["StudyID"].ToString(),
 								StudyDirectory = dataRow["StudyDirectory1"].ToString(),
-								ArchivePath = text2
+								ArchivePath = studyPath
 							});
 						}
 					}
@@ -981,7 +981,7 @@ namespace OfflineDVD.NET
 					// The minimum fill is only enforced for batch 2, measured against half the
 					// disc. With 10 % that is 223.25 MB. An empty or small batch 1 is
 					// accepted.
-					if (folder == 2U && num2 < max_dvd_size / 2.0 * (min_percent_fill / 100.0))
+					if (folder == 2U && totalSize < max_dvd_size / 2.0 * (min_percent_fill / 100.0))
 					{
 						Tools.DebugLog("DVD size is: " + (max_dvd_size / 2.0 * (min_percent_fill / 100.0)));
 						MessageBox.Show(string.Format(Strings.TheMinimumDiskFillThreshold0IsNotReachedQuitting, min_percent_fill, max_dvd_size / 2.0 * (min_percent_fill / 100.0) / 1000000.0), "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -999,8 +999,8 @@ namespace OfflineDVD.NET
 					else
 					{
 						Application.DoEvents();
-						num3 = 0;
-						long num4 = 0L;
+						processed = 0;
+						long fileCount = 0L;
 						List<Study> list;
 						if (folder == 1U)
 						{
@@ -1011,23 +1011,23 @@ namespace OfflineDVD.NET
 						{
 							list = new List<Study>(colStudies2);
 						}
-						foreach (Study studies in list)
+						foreach (Study study in list)
 						{
 							if (bCancel)
 							{
 								CleanUp();
 								return false;
 							}
-							num3++;
-							pbGatherData.Value = num3 * 100 / list.Count;
+							processed++;
+							pbGatherData.Value = processed * 100 / list.Count;
 							pbGatherData.Update();
-							flag3 = true;
+							copied = true;
 							try
 							{
-								var fileInfos = new DirectoryInfo(studies.ArchivePath).GetFiles();
+								var fileInfos = new DirectoryInfo(study.ArchivePath).GetFiles();
 								foreach (var fileInfo in fileInfos)
 								{
-									num4 += 1L;
+									fileCount += 1L;
 									if (fileInfo.Name.ToUpper().EndsWith(".DCM"))
 									{
 										// DICOM files from all studies land in one flat
@@ -1035,23 +1035,23 @@ namespace OfflineDVD.NET
 										// name without extension. This avoids clashes
 										// between studies and keeps the names short enough
 										// for DICOMDIR file IDs.
-										fileInfo.CopyTo(text + CreateDicomDirName(text), true);
+										fileInfo.CopyTo(batchPath + CreateDicomDirName(batchPath), true);
 									}
 									else
 									{
-										fileInfo.CopyTo(text + fileInfo.Name, true);
+										fileInfo.CopyTo(batchPath + fileInfo.Name, true);
 									}
 								}
 							}
 							catch
 							{
-								flag3 = false;
+								copied = false;
 								break;
 							}
 						}
 						pbMain.Value += 20;
 						Marshal.ReleaseComObject(fileSystemObject);
-						result = flag3;
+						result = copied;
 					}
 				}
 			}
@@ -1065,10 +1065,10 @@ namespace OfflineDVD.NET
 			// indexes both batch folders. The result is the DICOMDIR size, or 0 when the process
 			// reports failure.
 			path = path.TrimEnd("\\".ToCharArray());
-			string str = Tools.GetApplicationPath() + "\\dcmgpdir.exe";
-			string str2 = "+D \"" + path + "\\Dicomdir\" +F \"OFFLINE_DVD\" +I +Ipi +r  +id \"" + path + "\"";
+			string program = Tools.GetApplicationPath() + "\\dcmgpdir.exe";
+			string arguments = "+D \"" + path + "\\Dicomdir\" +F \"OFFLINE_DVD\" +I +Ipi +r  +id \"" + path + "\"";
 			long result;
-			if (Tools.StartProcessWithSTDOut(str, str2))
+			if (Tools.StartProcessWithSTDOut(program, arguments))
 			{
 				result = new FileInfo(path + "\\Dicomdir").Length;
 			}
@@ -1083,11 +1083,11 @@ namespace OfflineDVD.NET
 		{
 			// The name is the first 8 hex digits of a new GUID, uppercased. On the rare clash with
 			// an existing file it draws again recursively.
-			string text = Guid.NewGuid().ToString().Replace("-", "").Substring(0, 8).ToUpper();
+			string name = Guid.NewGuid().ToString().Replace("-", "").Substring(0, 8).ToUpper();
 			string result;
-			if (!File.Exists(Path.Combine(rootPath, text)))
+			if (!File.Exists(Path.Combine(rootPath, name)))
 			{
-				result = text;
+				result = name;
 			}
 			else
 			{
@@ -1100,30 +1100,30 @@ namespace OfflineDVD.NET
 		{
 			lblCur.Text = Strings.CreatingDICOMDIR;
 			lblCur.Invalidate();
-			int num = 0;
+			int processed = 0;
 			pbGatherData.Value = 0;
 			long result;
 			try
 			{
 				string[] files = Directory.GetFiles(path, "*.dcm");
-				var dicomDataSets = new DicomDataSet();
+				var dicomDir = new DicomDataSet();
 				var dicomImages = new DicomImages();
-				foreach (string text in files)
+				foreach (string file in files)
 				{
-					var dicomImage = dicomImages.ReadFile(text);
-					var dicomDataSets2 = dicomDataSets.AddToDirectory(dicomImages[1], Path.GetFileName(text), dicomImages[1].ReceivedSyntax);
-					Marshal.ReleaseComObject(dicomDataSets2);
-					dicomDataSets2 = null;
+					var dicomImage = dicomImages.ReadFile(file);
+					var directoryRecord = dicomDir.AddToDirectory(dicomImages[1], Path.GetFileName(file), dicomImages[1].ReceivedSyntax);
+					Marshal.ReleaseComObject(directoryRecord);
+					directoryRecord = null;
 					dicomImages.Clear();
 					Marshal.ReleaseComObject(dicomImage);
 					dicomImage = null;
-					num++;
-					pbGatherData.Value = num * 100 / files.Length;
+					processed++;
+					pbGatherData.Value = processed * 100 / files.Length;
 				}
-				dicomDataSets.WriteDirectory(path + "\\Dicomdir");
-				Marshal.ReleaseComObject(dicomDataSets);
+				dicomDir.WriteDirectory(path + "\\Dicomdir");
+				Marshal.ReleaseComObject(dicomDir);
 				Marshal.ReleaseComObject(dicomImages);
-				dicomDataSets = null;
+				dicomDir = null;
 				dicomImages = null;
 			}
 			catch
@@ -1138,8 +1138,8 @@ namespace OfflineDVD.NET
 
 		private long CopyStudies(string sourceDir, string destDir)
 		{
-			string text = clsINI.TempPath + "\\Unzip";
-			CreateDirectory(text);
+			string unzipPath = clsINI.TempPath + "\\Unzip";
+			CreateDirectory(unzipPath);
 			var directoryInfo = new DirectoryInfo(sourceDir);
 			destDir = destDir + "\\" + directoryInfo.Name;
 			if (!Directory.Exists(destDir))
@@ -1162,25 +1162,25 @@ namespace OfflineDVD.NET
 			}
 			else
 			{
-				long num = 0L;
-				string text2 = clsINI.Compress ? "1.2.840.10008.1.2.4.57" : "1.2.840.10008.1.2";
+				long totalSize = 0L;
+				string transferSyntax = clsINI.Compress ? "1.2.840.10008.1.2.4.57" : "1.2.840.10008.1.2";
 				string[] files = Directory.GetFiles(sourceDir);
 				string[] array = files;
-				foreach (string text3 in array)
+				foreach (string file in array)
 				{
-					var fileInfo = new FileInfo(text3);
+					var fileInfo = new FileInfo(file);
 					if (fileInfo.Extension.ToUpper() == ".DCM")
 					{
 						try
 						{
-							dicomImages.ReadFile(text3);
-							dicomImages[1].WriteFile(destDir + "\\" + fileInfo.Name, true, text2, 100);
-							num += fileInfo.Length;
+							dicomImages.ReadFile(file);
+							dicomImages[1].WriteFile(destDir + "\\" + fileInfo.Name, true, transferSyntax, 100);
+							totalSize += fileInfo.Length;
 						}
 						catch
 						{
-							num = 0L;
-							Tools.ErrorLog("Could not read file " + text3);
+							totalSize = 0L;
+							Tools.ErrorLog("Could not read file " + file);
 							break;
 						}
 					}
@@ -1188,25 +1188,25 @@ namespace OfflineDVD.NET
 					{
 						try
 						{
-							ImageUnzip(text3, text);
-							dicomImages.ReadFile(text + "\\" + fileInfo.Name.Replace(fileInfo.Extension, ".dcm"));
-							dicomImages[1].WriteFile(destDir + "\\" + fileInfo.Name.Replace(fileInfo.Extension, ".dcm"), true, text2, 100);
+							ImageUnzip(file, unzipPath);
+							dicomImages.ReadFile(unzipPath + "\\" + fileInfo.Name.Replace(fileInfo.Extension, ".dcm"));
+							dicomImages[1].WriteFile(destDir + "\\" + fileInfo.Name.Replace(fileInfo.Extension, ".dcm"), true, transferSyntax, 100);
 							fileInfo = new FileInfo(fileInfo.Name.Replace(fileInfo.Extension, ".dcm"));
-							num += fileInfo.Length;
+							totalSize += fileInfo.Length;
 						}
 						catch
 						{
-							num = 0L;
-							Tools.ErrorLog(Strings.CouldNotReadFile + text3);
+							totalSize = 0L;
+							Tools.ErrorLog(Strings.CouldNotReadFile + file);
 							break;
 						}
 					}
 					dicomImages.Clear();
 				}
 				dicomImages.Clear();
-				DeleteFiles(text);
+				DeleteFiles(unzipPath);
 				Marshal.ReleaseComObject(dicomImages);
-				result = num;
+				result = totalSize;
 			}
 			return result;
 		}
@@ -1250,16 +1250,16 @@ namespace OfflineDVD.NET
 
 		private bool DataTooSmall()
 		{
-			long num = 0L;
-			foreach (Study studies in colStudies)
+			long totalSize = 0L;
+			foreach (Study study in colStudies)
 			{
-				num += GetDirectorySize(studies.StudyDirectory);
-				if (num >= max_dvd_size)
+				totalSize += GetDirectorySize(study.StudyDirectory);
+				if (totalSize >= max_dvd_size)
 				{
 					break;
 				}
 			}
-			return num < max_dvd_size * (min_percent_fill / 100.0);
+			return totalSize < max_dvd_size * (min_percent_fill / 100.0);
 		}
 
 		private void backgroundWorkerWrite_DoWork(object sender, DoWorkEventArgs e)
@@ -1311,12 +1311,12 @@ namespace OfflineDVD.NET
 							// sectorCount. With start 0, last 1,000,000 and count 2,000,000
 							// this gives 50. The product is taken in long, so it cannot
 							// overflow int before dividing.
-							long num = burnData.lastWrittenLba - burnData.startLba;
-							if (num > 0L && burnData.sectorCount > 0L)
+							long writtenSectors = burnData.lastWrittenLba - burnData.startLba;
+							if (writtenSectors > 0L && burnData.sectorCount > 0L)
 							{
-								int num2 = (int)(100L * num / burnData.sectorCount);
-								lblInfo.Text = string.Format(Strings.Progress0, num2);
-								pbGatherData.Value = num2;
+								int percent = (int)(100L * writtenSectors / burnData.sectorCount);
+								lblInfo.Text = string.Format(Strings.Progress0, percent);
+								pbGatherData.Value = percent;
 							}
 							else
 							{
@@ -1376,9 +1376,9 @@ namespace OfflineDVD.NET
 				lblCur.Text = Strings.TwoBackupCopiesCreated;
 				lblInfo.Text = "";
 				lblCur.Text = "Aktualisierung...";
-				bool flag2 = UpdateDatabase();
+				bool updated = UpdateDatabase();
 				lblCur.Text = "";
-				lblInfo.Text = flag2 ? Strings.DoneWithBackupPressStartForNextBatchOrExitApplication : "";
+				lblInfo.Text = updated ? Strings.DoneWithBackupPressStartForNextBatchOrExitApplication : "";
 				CleanUp();
 			}
 		}
@@ -1403,7 +1403,7 @@ namespace OfflineDVD.NET
 		/// </summary>
 		private bool UpdateDatabase()
 		{
-			int num = 0;
+			int processed = 0;
 			var sqlConnection = new System.Data.SqlClient.SqlConnection(clsINI.ConString);
 			try
 			{
@@ -1418,33 +1418,33 @@ namespace OfflineDVD.NET
 				return false;
 			}
 			pbGatherData.Value = 0;
-			foreach (Study studies in colStudies)
+			foreach (Study study in colStudies)
 			{
-				num = num + 1;
+				processed = processed + 1;
 				string cmdText = "update tblStudies set StudyDirectory2=@StudyDirectory2 where StudyID=@StudyID";
 				var sqlCommand = new System.Data.SqlClient.SqlCommand(cmdText, sqlConnection);
 				// Batch 1 studies now sit on the previous disc and this one. With LastMediaNr 5
 				// the tag is "DVD5|DVD6". The tag no longer equals "DVD5", so the next batch 1
 				// query skips these rows.
 				sqlCommand.Parameters.AddWithValue("@StudyDirectory2", string.Format("DVD{0}|DVD{1}", LastMediaNr, LastMediaNr + 1));
-				sqlCommand.Parameters.AddWithValue("@StudyID", studies.StudyID);
+				sqlCommand.Parameters.AddWithValue("@StudyID", study.StudyID);
 				sqlCommand.ExecuteNonQuery();
 				// colStudies2 is never empty here, because batch 2 is rejected when empty. The sum
 				// therefore cannot be zero.
-				pbGatherData.Value = num * 100 / (colStudies.Count + colStudies2.Count);
+				pbGatherData.Value = processed * 100 / (colStudies.Count + colStudies2.Count);
 				pbGatherData.Invalidate();
 			}
-			foreach (Study studies2 in colStudies2)
+			foreach (Study study in colStudies2)
 			{
-				num = num + 1;
+				processed = processed + 1;
 				string cmdText2 = "update tblStudies set StudyDirectory2=@StudyDirectory2 where StudyID=@StudyID";
 				var sqlCommand2 = new System.Data.SqlClient.SqlCommand(cmdText2, sqlConnection);
 				// Batch 2 studies are tagged with this disc only, for example "DVD6". This exact
 				// value is what the next run's batch 1 query matches to make the second copy.
 				sqlCommand2.Parameters.AddWithValue("@StudyDirectory2", string.Format("DVD{0}", LastMediaNr + 1));
-				sqlCommand2.Parameters.AddWithValue("@StudyID", studies2.StudyID);
+				sqlCommand2.Parameters.AddWithValue("@StudyID", study.StudyID);
 				sqlCommand2.ExecuteNonQuery();
-				pbGatherData.Value = num * 100 / (colStudies.Count + colStudies2.Count);
+				pbGatherData.Value = processed * 100 / (colStudies.Count + colStudies2.Count);
 				pbGatherData.Invalidate();
 			}
 			pbMain.Value += 20;

@@ -39,10 +39,10 @@ namespace OfflineDVD.NET.Classes
 			{
 				foreach (string line in File.ReadAllLines(FileName))
 				{
-					int num = line.IndexOf('=');
-					if (num > 0)
+					int separator = line.IndexOf('=');
+					if (separator > 0)
 					{
-						values[line.Substring(0, num).Trim()] = line.Substring(num + 1).Trim();
+						values[line.Substring(0, separator).Trim()] = line.Substring(separator + 1).Trim();
 					}
 				}
 			}
